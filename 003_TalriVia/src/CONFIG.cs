@@ -102,7 +102,7 @@ class CONFIG {
 				// PWX is preferred over PW2, which is preferred over the plain Password element;
 				// save() writes only PWX and removes the other two.
 				if (node != null)
-					Password = Program.pwx(node.InnerText, false);
+					Password = Program.pwx(node.InnerText, false, false);
 				else if ((node = root.SelectSingleNode("PW2")) != null)
 					Password = Program.pw2(node.InnerText, false);
 				else
@@ -274,7 +274,7 @@ class CONFIG {
 			XmlNode root = doc.DocumentElement;
 
 			xml_set_node_text(root, "UserName", UserName);
-			xml_set_node_text(root, "PWX", Program.pwx(Password, true));
+			xml_set_node_text(root, "PWX", Program.pwx(Password, false, true));
 
 			XmlNode old_pw = root.SelectSingleNode("PW2");
 			if (old_pw != null) root.RemoveChild(old_pw);

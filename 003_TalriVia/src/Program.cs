@@ -61,8 +61,8 @@ namespace TalriVia {
               SND_DOC_CONFIG.locate_default_browser(sb, ref browser);
               log_write(sb.ToString());
               explore_user_data_folder();
-              // early return
-              return;
+              // early end: only the log file is still written
+              goto write_log;
 
             } else if (arg.Equals("/config", StringComparison.OrdinalIgnoreCase)) {
               Application.EnableVisualStyles();
@@ -264,6 +264,7 @@ namespace TalriVia {
       } catch (Exception ex) {
         fatal_err_msg = ex.Message;
       }
+    write_log:
       // Stops the background keep-alive before files are deleted and the log is written.
       BG_LOGIN_KEEP_ALIVE.stop();
       foreach (var file in delete_file_at_quit) {

@@ -1,0 +1,93 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using System.Xml;
+using Xunit;
+
+namespace TalriVia.Tests
+{
+    // UpgradeOldFAXability.exe run under Mono, as 003 launches it; its log lines are read from
+    // Upgrade.log and, when that cannot be written, from its Trace output.
+    public class UpgradeTests
+    {
+        static string home(bool with_folder)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "upg-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(with_folder ? Path.Combine(dir, "FAXability") : dir);
+            return dir;
+        }
+
+        static string run(string home, string args)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpgradeOldFAXability.exe");
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["USERPROFILE"] = home;
+            psi.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Out";
+            using (var p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+                return output;
+            }
+        }
+
+        [Fact]
+        public async Task Old_phone_book_is_converted_and_uploaded()
+        {
+            string dir = home(true);
+            File.WriteAllText(Path.Combine(dir, "FAXability", "Local.PB"), "CAS20\nPB_COUNT\t2\t2\nBEGIN_SECTION\nSORT_SECTION_INDEXES\t1\t1 0\nEND_SECTION\n" +
+                "BEGIN_SECTION\nNAME\t1\tAlice & Co\nFAX_NUMBER\t1\t+1 555 0101\nEND_SECTION\nBEGIN_SECTION\nNAME\t1\tBob\nFAX_NUMBER\t1\t+1 555 0102\nFLAGS\t8193\t3\nEND_SECTION\n");
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            var served = Task.Run(() =>
+            {
+                var ctx = listener.GetContext();
+                string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                byte[] reply = System.Text.Encoding.UTF8.GetBytes("<HttpService><NetSatEx><AddQFileResponse><Status>OK</Status><StatusNum>0</StatusNum></AddQFileResponse></NetSatEx></HttpService>");
+                ctx.Response.OutputStream.Write(reply, 0, reply.Length);
+                ctx.Response.Close();
+                return body;
+            });
+            run(dir, "/USER=anna /PW=c2VjcmV0 /URL=" + url + "cgi");
+            listener.Stop();
+
+            string log = File.ReadAllText(Path.Combine(dir, "FAXability", "Upgrade.log"));
+            Assert.Contains("User: anna", log);
+            Assert.Contains("Successful upload", log);
+            var request = new XmlDocument();
+            request.LoadXml(await served);
+            Assert.Equal("c2VjcmV0", request.SelectSingleNode("HttpService/Password[@F='2']").InnerText);
+            XmlNode pb = request.SelectSingleNode("HttpService/NetSatEx/AddQFile/BEGIN_SECTION[CONTENT_PART='0' and ORIGINAL_FILENAME='Local.pb']/BEGIN_SECTION");
+            Assert.Equal(new[] { "TAGLIST", "PB_ENTRIES_INFO", "PB_COUNT", "BEGIN_SECTION", "BEGIN_SECTION" }, pb.ChildNodes.Cast<XmlNode>().Select(n => n.Name));
+            Assert.Equal(new[] { "Alice & Co", "Bob" }, pb.SelectNodes("BEGIN_SECTION/NAME").Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal("3", pb.SelectSingleNode("BEGIN_SECTION[NAME='Bob']/FLAGS").InnerText);
+            Directory.Delete(dir, true);
+        }
+
+        [Theory]
+        [InlineData(true, "/PW=p /URL=http://127.0.0.1:1/", "Invalid command line")]
+        [InlineData(true, "/USER=u /PW=p", "Invalid command line")]
+        [InlineData(false, "/USER=u /URL=http://127.0.0.1:1/", "Directory not found: ")]
+        [InlineData(true, "/USER=u /URL=http://127.0.0.1:1/", "Could not find file ")]
+        public void Missing_argument_folder_or_file_is_logged(bool with_folder, string args, string message)
+        {
+            string dir = home(with_folder);
+            string output = run(dir, args);
+            Assert.Matches(": Run\n.*: " + message + "[^\n]*\n.*: Exit\n", output.Replace("\r", ""));
+            string log_file = Path.Combine(dir, "FAXability", "Upgrade.log");
+            Assert.Equal(with_folder, File.Exists(log_file));
+            if (with_folder)
+                Assert.Contains(": " + message, File.ReadAllText(log_file));
+            Directory.Delete(dir, true);
+        }
+    }
+}

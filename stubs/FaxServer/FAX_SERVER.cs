@@ -8,12 +8,14 @@
 //   <Function>Response, HttpService/NSXResponse/<Function>Response or HttpService/NetSatEx/
 //   <Function>Response, each with Status, StatusNum (0 = ok) and, on errors, StatusExt.
 //   A multipart POST is the document upload. A GET is the post-print application opening a message.
+// - A LoginId (NSX Login, MFALogin) stays valid until Logout or 10 minutes without a call.
 // - Users come from users.xml in the data folder, else the one beside FaxServer.exe.
 // - A message is made by ImgUpload (or listed in users.xml) and stays open, listed to the user's
 //   ImgUpload with TestUser, until ImgClose finishes it. Uploads with an open message's Id add the
 //   file to it: <data>/<Id>/<n>-<file name>; TotalPages counts the pages of a TIFF, 1 for other files.
-// - A user counts as logged on to the fax client (ImgStatus UserLoggedOn) for 10 minutes after the
-//   post-print application last opened one of the user's messages (LastUserContactUtc).
+// - A user counts as logged on to the fax client (ImgStatus UserLoggedOn) while the post-print
+//   application keeps in contact: its last GET for one of the user's open messages
+//   (LastUserContactUtc) less than 10 seconds ago. The stand-in application asks every 2 seconds.
 // - The log goes to the console and to <data>/FaxServer.log.
 using System;
 using System.Collections.Generic;
@@ -38,7 +40,8 @@ namespace TalriVia.Stubs
         public const int AUTH_REQUIRED = 19988550;
         public const int MAX_OTP_REQUESTS = 19988551;
         public const int TOTP_SETUP_REQUIRED = 19988556;
-        const int APP_LOGON_MINUTES = 10;
+        const int APP_LOGON_SECONDS = 10;
+        const int LOGIN_IDLE_MINUTES = 10;
 
         static readonly Encoding utf8 = new UTF8Encoding(false);
         static readonly Encoding latin1 = Encoding.GetEncoding(28591);
@@ -69,6 +72,7 @@ namespace TalriVia.Stubs
             public string id, passcode;
             public USER user;
             public bool mfa_pending;
+            public DateTime last_used = DateTime.UtcNow;
             public OTP otp;
             public int otp_sends;
         }
@@ -155,7 +159,7 @@ namespace TalriVia.Stubs
                     totp_secret = u.HasAttribute("TOTPSecret") ? u.GetAttribute("TOTPSecret") : null };
                 foreach (XmlElement o in u.SelectNodes("OTP"))
                 {
-                    user.otps.Add(new OTP { type = o.GetAttribute("Type"), p0 = o.GetAttribute("p0"), answer = o.GetAttribute("Answer") });
+                    user.otps.Add(new OTP { type = o.GetAttribute("Type").ToLowerInvariant(), p0 = o.GetAttribute("p0"), answer = o.GetAttribute("Answer") });
                 }
                 // A user with MFA always has to log in first.
                 user.login_required |= user.has_mfa;
@@ -299,8 +303,13 @@ namespace TalriVia.Stubs
             string login_id = XmlDoc.GetElementText(root, "LoginId");
             if (login_id != null)
             {
-                if (!logins.TryGetValue(login_id, out login))
+                if (!logins.TryGetValue(login_id, out login) || (DateTime.UtcNow - login.last_used).TotalMinutes > LOGIN_IDLE_MINUTES)
+                {
+                    logins.Remove(login_id);
+                    login = null;
                     return fail(INVALID_LOGIN_ID, "Invalid LoginId");
+                }
+                login.last_used = DateTime.UtcNow;
                 // A login still waiting for its MFA passcode serves the MFA calls only.
                 if (login.mfa_pending && !(service == "NSX" && function.StartsWith("MFA")))
                     return fail(INVALID_LOGIN_ID, "LoginId waits for MFA");
@@ -385,7 +394,7 @@ namespace TalriVia.Stubs
             MESSAGE m = open_message();
             if (m == null)
                 return ERROR;
-            bool logged_on = (DateTime.UtcNow - user.last_contact_utc).TotalMinutes < APP_LOGON_MINUTES;
+            bool logged_on = (DateTime.UtcNow - user.last_contact_utc).TotalSeconds < APP_LOGON_SECONDS;
             tl.BeginSection("Img");
             tl.AddTag("Id", m.id);
             tl.AddTag("Name", m.name);
@@ -557,19 +566,22 @@ namespace TalriVia.Stubs
             {
                 u = null;
             }
-            string text;
+            string text = null;
             if (u == null)
                 text = "Wrong user, password or LoginId";
             else if (!messages.TryGetValue(id, out m) || m.closed || m.user != u)
                 text = "No open message " + id;
             else
             {
+                // Its polls are logged only when it comes back after a pause.
+                if ((DateTime.UtcNow - u.last_contact_utc).TotalSeconds >= APP_LOGON_SECONDS)
+                    log("Post-print application: message " + id + " (" + m.name + ", " + m.total_pages + " pages) is open for " + u.name);
                 u.last_contact_utc = DateTime.UtcNow;
-                text = "Message " + id + " (" + m.name + ", " + m.total_pages + " pages) is open for " + u.name;
             }
-            log("Post-print application: " + text);
-            answer(ctx, text.StartsWith("Message") ? 200 : 403, "text/html; charset=utf-8",
-                utf8.GetBytes("<html><body>" + WebUtility.HtmlEncode(text) + "</body></html>"));
+            if (text != null)
+                log("Post-print application: " + text);
+            answer(ctx, text == null ? 200 : 403, "text/html; charset=utf-8",
+                utf8.GetBytes("<html><body>" + WebUtility.HtmlEncode(text ?? "Message " + id + " is open for " + u.name) + "</body></html>"));
         }
     }
 }

@@ -13,6 +13,7 @@
 // - A message is made by ImgUpload (or listed in users.xml) and stays open, listed to the user's
 //   ImgUpload with TestUser, until ImgClose finishes it. Uploads with an open message's Id add the
 //   file to it: <data>/<Id>/<n>-<file name>; TotalPages counts the pages of a TIFF, 1 for other files.
+//   ImgUpload names the session's URLs: ServerUrlXml <base>xml and UploadUrl <base>upload.
 // - A user counts as logged on to the fax client (ImgStatus UserLoggedOn) while the post-print
 //   application keeps in contact: its last GET for one of the user's open messages
 //   (LastUserContactUtc) less than 10 seconds ago. The stand-in application asks every 2 seconds.
@@ -92,6 +93,7 @@ namespace TalriVia.Stubs
         readonly HttpListener listener = new HttpListener();
         readonly Thread thread;
         readonly Random random = new Random();
+        readonly object log_lock = new object();
         int next_id = 1001;
 
         // The call being answered; calls are answered one at a time under lock (this).
@@ -177,7 +179,7 @@ namespace TalriVia.Stubs
         public void log(string msg)
         {
             string line = DateTime.Now.ToString("HH:mm:ss.fff") + " " + msg;
-            lock (users)
+            lock (log_lock)
             {
                 Console.WriteLine(line);
                 File.AppendAllText(Path.Combine(data_folder, "FaxServer.log"), line + Environment.NewLine);
@@ -239,15 +241,8 @@ namespace TalriVia.Stubs
             {
                 var doc = new XmlDocument();
                 doc.Load(ctx.Request.InputStream);
-                XmlElement root = doc.DocumentElement, service = null;
-                foreach (XmlNode n in root.ChildNodes)
-                {
-                    if (n is XmlElement && n.Name != "UserName" && n.Name != "Password" && n.Name != "LoginId")
-                    {
-                        service = (XmlElement)n;
-                        break;
-                    }
-                }
+                XmlElement root = doc.DocumentElement;
+                var service = root.SelectSingleNode("*[not(self::UserName or self::Password or self::LoginId)]") as XmlElement;
                 fn = (service == null) ? null : service.SelectSingleNode("*") as XmlElement;
                 if (fn == null)
                     throw new Exception("No service and function");

@@ -1,8 +1,9 @@
 // Stand-in for the fax server: the command line.
 //   mono FaxServer.exe [<port>] [<data folder>]
 // The port is the first argument or else the environment variable FAXSERVER_PORT; the data folder
-// defaults to FaxServerData in the current folder. It runs until it is stopped (Ctrl+C).
+// defaults to FaxServerData in the temp folder. It runs until it is stopped (Ctrl+C).
 using System;
+using System.IO;
 using System.Threading;
 
 namespace TalriVia.Stubs
@@ -17,10 +18,16 @@ namespace TalriVia.Stubs
                 Console.Error.WriteLine("Usage: FaxServer <port> [<data folder>]   (or set FAXSERVER_PORT)");
                 return 2;
             }
-            using (new FAX_SERVER(port, args.Length > 1 ? args[1] : "FaxServerData"))
+            try
             {
-                Thread.Sleep(Timeout.Infinite);
+                new FAX_SERVER(port, args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "FaxServerData"));
             }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                return 1;
+            }
+            Thread.Sleep(Timeout.Infinite);
             return 0;
         }
     }

@@ -97,7 +97,7 @@ namespace TalriVia
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
             TopMost = true;
-            Text = Program.APP_TITLE;
+            Text = "Error";
             Shown += ErrorDialog_Shown;
             ResumeLayout(false);
             PerformLayout();

@@ -26,6 +26,15 @@ namespace TalriVia.Tests
         public readonly FAX_SERVER server;
         public Process process;
 
+        /// <summary>
+        /// As on Windows, the machine has a default browser: xdg-open, in Mono's registry.
+        /// </summary>
+        static SEND_DOC_RUN()
+        {
+            using (var key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"HTTP\shell\open\command"))
+                key.SetValue(string.Empty, "\"/usr/bin/xdg-open\" \"%1\"");
+        }
+
         static string find_repo()
         {
             string dir = bin;
@@ -99,19 +108,35 @@ namespace TalriVia.Tests
         /// </summary>
         public void wait_exit(int seconds = 60)
         {
-            Assert.True(process.WaitForExit(seconds * 1000), "SendDocToFaxServer did not end");
+            if (!process.WaitForExit(seconds * 1000))
+            {
+                string shot = Path.Combine(Path.GetTempPath(), "senddoc-" + Guid.NewGuid().ToString("N") + ".png");
+                Process.Start("import", "-window root " + shot).WaitForExit(10000);
+                Assert.True(false, "SendDocToFaxServer did not end; screen: " + shot + "\n" + log());
+            }
+        }
+
+        /// <summary>
+        /// Signs the user in through the configuration, so no logon dialog opens.
+        /// </summary>
+        public SEND_DOC_RUN user(string name)
+        {
+            set("UserName", name);
+            set("Password", name);
+            return this;
         }
 
         /// <summary>
         /// Waits for a window with this title, then types the keys into it: text, or {Name} for
-        /// an xdotool key name such as {Return}, {Tab} or {Escape}.
+        /// an xdotool key name such as {Return}, {Tab} or {Escape}, or {click:x,y} in the window.
         /// </summary>
         public void keys(string title, params string[] keys)
         {
             string id = xdotool("search --sync --onlyvisible --name \"" + title + "\"").Split('\n')[0].Trim();
-            xdotool("windowfocus --sync " + id);
+            xdotool("windowfocus " + id);
             foreach (string k in keys)
-                xdotool(k.StartsWith("{") ? "key " + k.Trim('{', '}') : "type --delay 20 \"" + k + "\"");
+                xdotool(k.StartsWith("{click:") ? "mousemove --window " + id + " " + k.Substring(7).TrimEnd('}').Replace(',', ' ') + " click 1"
+                    : k.StartsWith("{") ? "key " + k.Trim('{', '}') : "type --delay 20 \"" + k + "\"");
         }
 
         static string xdotool(string args)
@@ -135,10 +160,20 @@ namespace TalriVia.Tests
             {
                 var logs = Directory.GetFiles(user_folder, "SendDocToFaxServer-*.log");
                 if (logs.Length > 0)
-                    return File.ReadAllText(logs.OrderBy(f => File.GetLastWriteTimeUtc(f)).Last());
+                    return File.ReadAllText(logs.OrderBy(f => STR_UTIL.GetInt(Path.GetFileNameWithoutExtension(f).Split('-')[1], 0)).Last());
                 Thread.Sleep(200);
             }
             return string.Empty;
+        }
+
+        /// <summary>
+        /// The user finishes the messages in the fax client, so no later run offers to add to them.
+        /// </summary>
+        public void finish_messages()
+        {
+            lock (server)
+                foreach (var message in server.messages.Values)
+                    message.closed = true;
         }
 
         public void Dispose()

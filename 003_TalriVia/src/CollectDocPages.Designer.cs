@@ -25,7 +25,6 @@ partial class CollectDocPages {
 	/// </summary>
 	private void InitializeComponent() {
 			this.components = new System.ComponentModel.Container();
-			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(CollectDocPages));
 			this.StatusLabel = new System.Windows.Forms.Label();
 			this.timer1 = new System.Windows.Forms.Timer(this.components);
 			this.MyOKButton = new System.Windows.Forms.Button();
@@ -61,7 +60,7 @@ partial class CollectDocPages {
 			// 
 			// pictureBox1
 			// 
-			this.pictureBox1.Image = ((System.Drawing.Image)(resources.GetObject("pictureBox1.Image")));
+			this.pictureBox1.Image = System.Drawing.SystemIcons.Information.ToBitmap();
 			this.pictureBox1.Location = new System.Drawing.Point(8, 14);
 			this.pictureBox1.Name = "pictureBox1";
 			this.pictureBox1.Size = new System.Drawing.Size(24, 24);

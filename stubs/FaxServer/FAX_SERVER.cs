@@ -14,6 +14,7 @@
 //   ImgUpload with TestUser, until ImgClose finishes it. Uploads with an open message's Id add the
 //   file to it: <data>/<Id>/<n>-<file name>; TotalPages counts the pages of a TIFF, 1 for other files.
 //   ImgUpload names the session's URLs: ServerUrlXml <base>xml and UploadUrl <base>upload.
+//   A message of users.xml without CreatedOnUtc is listed without one.
 // - A user counts as logged on to the fax client (ImgStatus UserLoggedOn) while the post-print
 //   application keeps in contact: its last GET for one of the user's open messages
 //   (LastUserContactUtc) less than 10 seconds ago. The stand-in application asks every 2 seconds.
@@ -169,7 +170,7 @@ namespace TalriVia.Stubs
                 {
                     messages[m.GetAttribute("Id")] = new MESSAGE {
                         id = m.GetAttribute("Id"), name = m.GetAttribute("Name"), user = user,
-                        created_on_utc = m.HasAttribute("CreatedOnUtc") ? m.GetAttribute("CreatedOnUtc") : DateTime.UtcNow.ToString("o"),
+                        created_on_utc = m.HasAttribute("CreatedOnUtc") ? m.GetAttribute("CreatedOnUtc") : null,
                         total_pages = STR_UTIL.GetInt(m.GetAttribute("TotalPages"), 0) };
                 }
                 users[user.name] = user;
@@ -358,7 +359,8 @@ namespace TalriVia.Stubs
                         tl.BeginSection("Img");
                         tl.AddTag("Id", m.id);
                         tl.AddTag("Name", m.name);
-                        tl.AddTag("CreatedOnUtc", m.created_on_utc);
+                        if (m.created_on_utc != null)
+                            tl.AddTag("CreatedOnUtc", m.created_on_utc);
                         tl.AddTag("TotalPages", m.total_pages);
                         tl.EndSection();
                         listed = true;

@@ -856,11 +856,15 @@ namespace TalriVia
 								{
 									Program.log_write("Add to singular message");
 									print_cap_session = PRINT_CAP_SESSION.create(message_list[0], req.response_node);
+									// A joined message is not withdrawn on cancel, as one the user picks.
+									active_msg_args.add_to_id = XmlDoc.GetElementText(message_list[0], "Id");
 								}
 								else if (Program.global_config.AutoAppend_to_server_doc)
 								{
 									Program.log_write("Auto append to existing message");
 									print_cap_session = PRINT_CAP_SESSION.create(message_list[0], req.response_node);
+									// A joined message is not withdrawn on cancel, as one the user picks.
+									active_msg_args.add_to_id = XmlDoc.GetElementText(message_list[0], "Id");
 								}
 								else
 								{

@@ -60,5 +60,18 @@ namespace TalriVia.Tests
                 Assert.Equal(keys != null, run.log().Contains("Ask user about Adding To or Creating New message"));
             }
         }
+    
+        [Fact]
+        public void Cancel_after_a_join_leaves_the_message_open()
+        {
+            using (var run = run_as("drafts", "1"))
+            {
+                run.set("AppToRun", "/bin/true");
+                run.set("AppConfirmSeconds", "3");
+                run.start(run.file("doc.tif", "II*\0doc")).keys("Error", "{Escape}");
+                run.wait_exit();
+                Assert.False(run.server.messages["900"].closed);
+            }
+        }
     }
 }

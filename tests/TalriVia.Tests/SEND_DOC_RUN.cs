@@ -141,11 +141,12 @@ namespace TalriVia.Tests
 
         static string xdotool(string args)
         {
-            var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+            var psi = new ProcessStartInfo("timeout", "30 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(psi))
             {
                 string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(30000), "xdotool " + args);
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, "xdotool " + args);
                 Thread.Sleep(300);
                 return output;
             }

@@ -472,9 +472,8 @@ namespace TalriVia
 					// Also delete the document at the server if wanted.
 					if (thread_stage == THREAD_STAGE.ConfirmingAppHasDocument)
 					{
-						// The close is processed first, so the window goes away before the
-						// blocking server calls that withdraw the document.
-						Application.DoEvents();
+						// Close() has already taken the window away; pumping messages after it
+						// keeps Application.Run from returning under Mono.
 						delete_doc_at_server_if_user_cancels();
 					}
 				}
@@ -647,7 +646,6 @@ namespace TalriVia
 										else
 										{
 											Close();
-											Application.DoEvents();
 											delete_doc_at_server_if_user_cancels();
 										}
 									}
@@ -738,7 +736,6 @@ namespace TalriVia
 								if (errDlg.ShowDialog(this) != DialogResult.OK)
 								{
 									Close();
-									Application.DoEvents();
 									delete_doc_at_server_if_user_cancels();
 									return;
 								}

@@ -8,8 +8,9 @@
 //   checks the passcode (or the answer, or the authenticator's code) and gives LoginId and Cookie;
 //   a wrong one gets 19988546. MFACloseSession drops the MFA session.
 // - MFAUtil with OTPType TOTP: Action New gives a new secret's Uri and, with CreateQRCode 1, its QR
-//   code as a Base64 PNG in QRCode; any other Action (Save) with Uri and Test saves that secret
-//   when Test is its current code.
+//   code as a Base64 PNG in QRCode, and writes the Uri to the log (as a phone's app would read
+//   the code); any other Action (Save) with Uri and Test saves that secret when Test is its
+//   current code.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -158,6 +159,7 @@ namespace TalriVia.Stubs
             {
                 string uri = new OtpUri(OtpType.Totp, Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20)), user.name, "FaxServer").ToString();
                 tl.AddTag("Uri", uri);
+                log("New authenticator secret for " + user.name + ": " + uri);
                 if (XmlDoc.GetElementText(fn, "CreateQRCode") == "1")
                     tl.AddTag("QRCode", Convert.ToBase64String(PngByteQRCodeHelper.GetQRCode(uri, QRCodeGenerator.ECCLevel.M, 5)));
                 return OK;

@@ -468,15 +468,17 @@ namespace TalriVia
 
 				if (result == DialogResult.Cancel)
 				{
-					Close();
 					// Also delete the document at the server if wanted.
 					if (thread_stage == THREAD_STAGE.ConfirmingAppHasDocument)
 					{
-						// The close is processed first, so the window goes away before the
-						// blocking server calls that withdraw the document.
+						// The window is hidden first, so it goes away before the blocking server
+						// calls that withdraw the document. It is closed after them: pumping
+						// messages after Close loses Mono's quit message and the program never ends.
+						Hide();
 						Application.DoEvents();
 						delete_doc_at_server_if_user_cancels();
 					}
+					Close();
 				}
 				else
 				{
@@ -646,9 +648,10 @@ namespace TalriVia
 										}
 										else
 										{
-											Close();
+											Hide();
 											Application.DoEvents();
 											delete_doc_at_server_if_user_cancels();
+											Close();
 										}
 									}
 								}
@@ -737,9 +740,10 @@ namespace TalriVia
 							{
 								if (errDlg.ShowDialog(this) != DialogResult.OK)
 								{
-									Close();
+									Hide();
 									Application.DoEvents();
 									delete_doc_at_server_if_user_cancels();
+									Close();
 									return;
 								}
 							}

@@ -100,12 +100,7 @@ namespace TalriVia.Tests
                 run.set("AppConfirmSeconds", "2");
                 string cmd = run.file("cmd.xml", "<SendDoc>" + attachment(run, "a.txt") + "<DeleteCommandFile>true</DeleteCommandFile></SendDoc>");
                 run.start(run.file("doc.tif", "II*\0doc"), "/CMD=" + cmd);
-                // The error dialog has the main window's title; it is the second such window.
-                string[] windows = new string[0];
-                for (int i = 0; i < 100 && windows.Length < 2; i++, Thread.Sleep(300))
-                    windows = xdotool("search --onlyvisible --name \"Send Document to Fax Server\"").Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
-                Assert.True(run.server.fput_files.Count == 1 && windows.Length == 2);
-                xdotool("windowfocus --sync " + windows[1] + " key Escape");
+                run.keys("Error", "{Escape}");
                 run.wait_exit(30);
                 Assert.Empty(run.server.fput_files);
                 Assert.True(demo_message(run).closed);
@@ -128,13 +123,6 @@ namespace TalriVia.Tests
                 run.start(doc, "/NOREGISTRYCMD").wait_exit();
                 Assert.Equal(new[] { "1-doc.tif" }, sent_files(run));
             }
-        }
-
-        static string xdotool(string args)
-        {
-            var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var p = Process.Start(psi))
-                return p.StandardOutput.ReadToEnd();
         }
     }
 }

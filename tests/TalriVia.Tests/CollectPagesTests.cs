@@ -40,10 +40,10 @@ namespace TalriVia.Tests
                 hand_over(run, run.file("empty.tif", ""));
                 run.keys(APP, "{Return}"); // "Unable to collect all pages."
                 close_window(COLLECTING);
-                run.keys(APP, "{Tab}", "{Return}"); // "Operation was canceled.": Save Document...
+                run.keys("Error", "{Tab}", "{Return}"); // "Operation was canceled.": Save Document...
                 run.keys("Save Document", saved, "{Return}");
                 // Under Mono it takes no keys after the file dialog, so Cancel is clicked.
-                xdotool("search --sync --onlyvisible --name \"" + APP + "\" mousemove --window %1 281 187 click 1");
+                run.keys("Error", "{click:281,187}");
                 run.wait_exit();
                 Assert.Equal(2, ani_image_page_count_file(saved));
                 Assert.Contains("No image pages were found in file: '" + Path.Combine(run.home, "empty.tif"), run.log());
@@ -115,7 +115,7 @@ namespace TalriVia.Tests
         /// </summary>
         static void close_window(string title)
         {
-            long id = long.Parse(xdotool("search --sync --onlyvisible --name \"" + title + "\"").Split('\n')[0]);
+            long id = long.Parse(SEND_DOC_RUN.xdotool("search --sync --onlyvisible --name \"" + title + "\"").Split('\n')[0]);
             IntPtr display = XOpenDisplay(null);
             var ev = new long[24]; // XClientMessageEvent: type, serial, send_event, display, window, message_type, format, data
             ev[0] = 33;
@@ -125,16 +125,6 @@ namespace TalriVia.Tests
             ev[7] = XInternAtom(display, "WM_DELETE_WINDOW", false);
             XSendEvent(display, new IntPtr(id), false, IntPtr.Zero, ev);
             XCloseDisplay(display);
-        }
-
-        static string xdotool(string args)
-        {
-            using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(30000), "xdotool " + args);
-                return output;
-            }
         }
 
         [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);

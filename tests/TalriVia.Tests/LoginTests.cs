@@ -27,7 +27,7 @@ namespace TalriVia.Tests
             }
         }
 
-        /// <summary>The newest of at least count visible windows with this title (dialogs share the main title).</summary>
+        /// <summary>The newest of at least count visible windows with this title (message boxes share the main title).</summary>
         static string newest(string title, int count = 1)
         {
             for (int i = 0; ; i++)
@@ -80,7 +80,7 @@ namespace TalriVia.Tests
                 run.set("AppToRun", "/bin/true");
                 run.set("AppConfirmSeconds", "2");
                 run.start(run.file("doc.tif", "II*\0page"));
-                key(APP, 2, "Escape");
+                key("Error", 1, "Escape");
                 run.wait_exit();
                 string log = server_log(run);
                 Assert.Matches(calls, log);
@@ -96,7 +96,7 @@ namespace TalriVia.Tests
             {
                 run.start(run.file("doc.tif", "II*\0page"));
                 run.keys(MFA, "{Escape}");
-                key(APP, 2, "Return"); // Try Again
+                key("Error", 1, "Return"); // Try Again
                 run.keys(MFA, "{Return}"); // the e-mail passcode
                 run.keys(MFA, "{Tab}", "000000", "{Return}");
                 key(APP, 2, "Return");

@@ -99,6 +99,7 @@ namespace TalriVia.Tests
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["TMPDIR"] = home;
+            psi.EnvironmentVariables["USERPROFILE"] = home;
             process = Process.Start(psi);
             return this;
         }
@@ -139,7 +140,7 @@ namespace TalriVia.Tests
                     : k.StartsWith("{") ? "key " + k.Trim('{', '}') : "type --delay 20 \"" + k + "\"");
         }
 
-        static string xdotool(string args)
+        public static string xdotool(string args)
         {
             var psi = new ProcessStartInfo("timeout", "30 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(psi))

@@ -73,5 +73,25 @@ namespace TalriVia.Tests
                 Assert.Contains(": " + message, File.ReadAllText(log_file));
             Directory.Delete(dir, true);
         }
+    
+        [Fact]
+        public void SendDocToFaxServer_launches_the_upgrade_once_after_the_logon()
+        {
+            using (var send = new SEND_DOC_RUN())
+            {
+                Directory.CreateDirectory(Path.Combine(send.home, "FAXability"));
+                File.WriteAllText(Path.Combine(send.home, "FAXability", "Local.PB"), "CAS20\nBEGIN_SECTION\nNAME\t1\tCarol\nEND_SECTION\n");
+                send.set("UpgradeOldFAXability", "1");
+                send.start(send.file("doc.tif", "II*\0")).keys("Fax Server Logon", "demo", "{Tab}", "demo", "{Return}");
+                send.wait_exit();
+                Assert.Equal("0", send.get("UpgradeOldFAXability"));
+                // The upgrade runs on after SendDocToFaxServer has ended.
+                string log_file = Path.Combine(send.home, "FAXability", "Upgrade.log");
+                for (int i = 0; i < 100 && !(File.Exists(log_file) && File.ReadAllText(log_file).Contains("Successful upload")); i++)
+                    System.Threading.Thread.Sleep(200);
+                lock (send.server)
+                    Assert.Contains("Carol", send.server.phone_books["demo"]);
+            }
+        }
     }
 }

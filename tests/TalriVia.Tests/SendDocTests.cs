@@ -87,7 +87,7 @@ namespace TalriVia.Tests
             {
                 run.start().keys("Select file to send", "{Escape}");
                 run.wait_exit();
-                Assert.Empty(run.server.messages.Values.Where(m => m.user.name == "demo"));
+                Assert.DoesNotContain(run.server.messages.Values, m => m.user.name == "demo");
             }
         }
 
@@ -112,7 +112,7 @@ namespace TalriVia.Tests
                 run.server.users["demo"].password = "changed";
                 run.start(run.file("doc2.tif", "II*\0cancel")).keys("Error", "{Escape}");
                 run.wait_exit();
-                Assert.Single(run.server.messages.Values.Where(m => m.user.name == "demo"));
+                Assert.Single(run.server.messages.Values, m => m.user.name == "demo");
             }
         }
 

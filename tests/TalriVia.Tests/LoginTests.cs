@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -15,24 +14,12 @@ namespace TalriVia.Tests
     {
         const string APP = "^Send Document to Fax Server$", MFA = "One-time Passcode", TOTP = "Authenticator App";
 
-        static string xdo(string args)
-        {
-            var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Thread.Sleep(300);
-                return output;
-            }
-        }
-
         /// <summary>The newest of at least count visible windows with this title (message boxes share the main title).</summary>
         static string newest(string title, int count = 1)
         {
             for (int i = 0; ; i++)
             {
-                var ids = xdo("search --onlyvisible --name \"" + title + "\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                var ids = SEND_DOC_RUN.xdotool("search --onlyvisible --name \"" + title + "\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 if (ids.Length >= count || i > 150)
                     return ids.Last();
                 Thread.Sleep(200);
@@ -41,18 +28,18 @@ namespace TalriVia.Tests
 
         static void key(string title, int count, string key)
         {
-            xdo("windowfocus --sync " + newest(title, count));
-            xdo("key " + key);
+            SEND_DOC_RUN.xdotool("windowfocus --sync " + newest(title, count));
+            SEND_DOC_RUN.xdotool("key " + key);
         }
 
         /// <summary>After a message box a dialog takes keys again once clicked: the text box below the label.</summary>
         static void retype(string dialog, string label, string text)
         {
-            xdo("windowfocus --sync " + newest(dialog));
-            xdo("mousemove --window " + newest(label) + " 10 30 click 1");
-            xdo("key ctrl+a");
-            xdo("type " + text);
-            xdo("key Return");
+            SEND_DOC_RUN.xdotool("windowfocus --sync " + newest(dialog));
+            SEND_DOC_RUN.xdotool("mousemove --window " + newest(label) + " 10 30 click 1");
+            SEND_DOC_RUN.xdotool("key ctrl+a");
+            SEND_DOC_RUN.xdotool("type " + text);
+            SEND_DOC_RUN.xdotool("key Return");
         }
 
         static string server_log(SEND_DOC_RUN run)

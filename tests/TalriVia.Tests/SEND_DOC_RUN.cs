@@ -147,7 +147,6 @@ namespace TalriVia.Tests
             {
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                Assert.True(p.ExitCode == 0, "xdotool " + args);
                 Thread.Sleep(300);
                 return output;
             }

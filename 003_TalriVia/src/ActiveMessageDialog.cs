@@ -25,6 +25,7 @@ namespace TalriVia
                 // Move the buttons in so that they remain centered.
                 int move_in_amt = this.SaveDocButton.Width / 2;
                 this.AddToButton.Left += move_in_amt;
+                this.CreateButton.Left += move_in_amt;
                 this.MyCancelButton.Left += move_in_amt;
                 this.SaveDocButton.Visible = false;
             }

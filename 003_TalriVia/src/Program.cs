@@ -141,7 +141,6 @@ namespace TalriVia {
 
             // builds configuration from the user's FaxClient.xml
             SND_DOC_CONFIG config = global_config = new SND_DOC_CONFIG(false);
-            // The callback accepts only certificates with no policy errors.
             if (config.TrustAllCertificates) {
               ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(trust_all_certificates);
             }
@@ -326,10 +325,10 @@ namespace TalriVia {
     }
 
     /// <summary>
-    /// Passed the policy errors, so it returns true only when there are none.
+    /// Trusts the server's certificate whatever its policy errors.
     /// </summary>
     private static bool trust_all_certificates(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors) {
-      return errors == SslPolicyErrors.None;
+      return true;
     }
 
     internal static string set_product_name(string str) {
@@ -417,7 +416,7 @@ namespace TalriVia {
           // keeps the user's credentials.
           if (XmlDoc.GetElementText(user_xmldoc.DocumentElement, "DateTime") != XmlDoc.GetElementText(app_xmldoc.DocumentElement, "DateTime")) {
             // server may have pushed username and pass, copy from user file into new file
-            var name_user_passes = new string[] { "UserName", "PW2", "Password", "UpgradeOldFAXability" };
+            var name_user_passes = new string[] { "UserName", "PWX2", "PW2", "Password", "UpgradeOldFAXability" };
             for (int i = 0; i < name_user_passes.Length; i++) {
               var node_name = name_user_passes[i];
               XmlNode node;

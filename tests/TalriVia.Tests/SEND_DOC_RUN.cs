@@ -25,6 +25,8 @@ namespace TalriVia.Tests
         public readonly string user_folder;
         public readonly FAX_SERVER server;
         public Process process;
+        /// <summary>The folder the program is installed in, with the FaxClient.xml shipped beside it.</summary>
+        public string install = bin;
 
         /// <summary>
         /// As on Windows, the machine has a default browser: xdg-open, in Mono's registry.
@@ -94,7 +96,7 @@ namespace TalriVia.Tests
 
         public SEND_DOC_RUN start(params string[] args)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "SendDocToFaxServer.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(install, "SendDocToFaxServer.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
             psi.UseShellExecute = false;
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using Xunit;
 
 namespace TalriVia.Tests
@@ -77,6 +78,32 @@ namespace TalriVia.Tests
                 Assert.Equal(2, copies.Count);
                 Assert.EndsWith("CopiedInput-20200103-000000.tif", copies[0]);
                 Assert.Equal("II*\0page data", File.ReadAllText(copies[1]));
+            }
+        }
+
+        [Fact]
+        public void Saved_password_is_kept_when_the_installed_settings_change()
+        {
+            using (var run = new SEND_DOC_RUN())
+            {
+                // The logon dialog saves the password under PWX2.
+                run.start(run.file("doc1.tif", "II*\0first")).keys("Fax Server Logon", "demo", "{Tab}", "demo", "{Return}");
+                run.wait_exit();
+                run.finish_messages();
+                // An update installs the program with settings of a new DateTime and no user.
+                var doc = new XmlDocument();
+                doc.Load(run.config_file);
+                XmlDoc.SetElementText(doc.DocumentElement, "DateTime", "2027-01-01T00:00:00Z");
+                XmlDoc.SetElementText(doc.DocumentElement, "UserName", string.Empty);
+                doc.DocumentElement.RemoveChild(doc.DocumentElement.SelectSingleNode("PWX2"));
+                run.install = Directory.CreateDirectory(Path.Combine(run.home, "install")).FullName;
+                foreach (string f in Directory.GetFiles(SEND_DOC_RUN.bin))
+                    File.Copy(f, Path.Combine(run.install, Path.GetFileName(f)));
+                doc.Save(Path.Combine(run.install, "FaxClient.xml"));
+                // No logon dialog: the send logs on with the saved password.
+                run.start(run.file("doc.tif", "II*\0update")).wait_exit();
+                Assert.Contains("Copy updated", run.log());
+                Assert.Equal(2, run.server.messages.Values.Count(m => m.user.name == "demo"));
             }
         }
 

@@ -20,6 +20,7 @@ public class FB_HTTP_STREAM_READER : MarshalByRefObject {
     public byte[] read(int count) {
 
         byte[] rc = new byte[count];
+        art = new FB_ACTIVE_READ_TIMEOUT();
         
         int offset = 0;
         while(true) {
@@ -51,6 +52,9 @@ public class FB_HTTP_STREAM_READER : MarshalByRefObject {
             if (c == '\n')
                 break;
             
+            if (read_line_sb.Length >= max_line_length)
+                throw new IOException("HTTP line longer than " + max_line_length + " characters");
+
             read_line_sb.Append(c);
 
         } // while

@@ -168,6 +168,7 @@ namespace TalriVia
 			last_chars = new CIRCULAR_BUFFER(160);
 			last_error_str = null;
 			last_error_is_unexpected_end_of_input = false;
+			exception = null;
 
 			try
 			{

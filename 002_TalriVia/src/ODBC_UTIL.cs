@@ -1583,7 +1583,7 @@ namespace TalriVia
                                                   string TableName, int NameLength3, string TableType, int NameLength4);
 
             [System.Runtime.InteropServices.DllImport("odbc32.dll")]
-            public static extern ushort SQLBindCol(uint StatementHandle, uint ColumnNumber, int TargetType, IntPtr TargetValue, int BufferLength, out int StrLen_or_Ind);
+            public static extern ushort SQLBindCol(uint StatementHandle, uint ColumnNumber, int TargetType, IntPtr TargetValue, int BufferLength, IntPtr StrLen_or_Ind);
 
             [System.Runtime.InteropServices.DllImport("odbc32.dll")]
             public static extern ushort SQLFetch(uint StatementHandle);
@@ -1596,17 +1596,18 @@ namespace TalriVia
             public class BIND_COL
             {
                 public IntPtr ptr;
-                public int len;
+                public IntPtr len; // SQLLEN the driver writes at each fetch, so it stays allocated until free()
 
                 public BIND_COL(uint statement_handle, uint column_index, int size)
                 {
                     SQLBindCol(statement_handle, column_index, SQL_C_CHAR, ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(size),
-                                size, out len);
+                                size, len = System.Runtime.InteropServices.Marshal.AllocHGlobal(IntPtr.Size));
                 }
 
                 public void free()
                 {
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(len);
                 }
 
                 public void clear()

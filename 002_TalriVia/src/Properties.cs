@@ -40,6 +40,9 @@ namespace TalriVia
                     Type t = null;
                     object parent_array = null;
                     FieldInfo parent_array_fi = null;
+                    // A struct field is set on a boxed copy, so each copy is stored back into its
+                    // owner once the key is applied, innermost first.
+                    ArrayList struct_copies = new ArrayList();
                     for(int i = 1; i < prop_hierarchy.Length; i++)
                     {
                         string child_name = prop_hierarchy[i];
@@ -86,7 +89,7 @@ namespace TalriVia
                         {
                             FieldInfo fi = cur_type.GetField(child_name);
                             if(fi == null)
-                                continue;
+                                break;
 
                             t = fi.FieldType;
                             if(t == typeof(string))
@@ -168,9 +171,13 @@ namespace TalriVia
                                 }
                             }
                             fi.SetValue(cur_obj, child_obj);
+                            if(t.IsValueType)
+                                struct_copies.Insert(0, new object[] {fi, cur_obj, child_obj});
                             cur_obj = child_obj;
                         }
                     }
+                    foreach(object[] copy in struct_copies)
+                        ((FieldInfo) copy[0]).SetValue(copy[1], copy[2]);
                 }
                 catch(System.Exception )
                 {

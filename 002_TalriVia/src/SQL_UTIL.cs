@@ -508,6 +508,13 @@ namespace TalriVia
 						return 0;
 					}
 					bytes = m_byte_buffer.Length;
+					// The first chunk is compared with the given bytes as in the image path above.
+					if (position == 0 && m_ignore_first_bytes != null && System.Linq.Enumerable.SequenceEqual(m_ignore_first_bytes, m_byte_buffer))
+					{
+						byte_buffer = null;
+						char_buffer = null;
+						return 0;
+					}
 					position += m_byte_buffer.Length;
 				}
 				if (m_bt == BUFFER_TYPE.BYTE)
@@ -1339,8 +1346,15 @@ namespace TalriVia
 							// is attached to the first column only.
 							if (!v)
 							{
+								// Add throws when the column is already in another such index.
 								if (index_props != null)
-									index_props.Add(prop_Indexed, 1);
+								{
+									try
+									{
+										index_props.Add(prop_Indexed, 1);
+									}
+									catch { }
+								}
 								int i = index_name.IndexOfAny(new char[] { ' ', '\t' });
 								output_index(ref indexes, new INDEX(i < 0 ? index_name : index_name.Substring(0, i), column_name));
 							}
@@ -1378,7 +1392,7 @@ namespace TalriVia
 
 
 			//Is this a primary key or unique?  If so the constraint must first be deleted.
-			foreach (SMALL_PROPS s in get_columns(table_name))
+			foreach (SMALL_PROPS s in get_columns(table_name) ?? new SMALL_PROPS[0])
 			{
 				// Compared on the unquoted name because sp_columns returns bare names, e.g. [Col]
 				// matches Col. The comparison is case-sensitive.
@@ -1913,7 +1927,7 @@ namespace TalriVia
 			last_cmd_text = "";
 			try
 			{
-				fs = new FileStream(file_name, FileMode.Open);
+				fs = new FileStream(file_name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 				WRITE_TO_IMAGE write_to_column = new WRITE_TO_IMAGE(this.sql_con, WRITE_TO_IMAGE.BUFFER_TYPE.BYTE, false);
 				write_to_column.init(table_name, where_str, column_name, ref last_cmd_text);
 

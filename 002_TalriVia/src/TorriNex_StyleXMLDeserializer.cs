@@ -22,7 +22,7 @@ public class FB_XML_DESERIALIZER {
             while (input_xml.MoveToNextAttribute()) {
                 if (input_xml.Name == "type") {
                     Type t = Type.GetType(input_xml.Value);
-                    if (t != null && type_attr.IsAssignableFrom(t))
+                    if (t != null && type_attr.IsAssignableFrom(t) && (type_attr != typeof(object) || t.IsValueType || t == typeof(string)))
                         type_attr = t;
                 } // if
                 else if (input_xml.Name == "null") {
@@ -131,6 +131,7 @@ public class FB_XML_DESERIALIZER {
 
                             } // string
                             else if (p_type.IsPrimitive || p_type == typeof(DateTime) || p_type == typeof(TimeSpan) || p_type == typeof(Color)
+                                     || p_type == typeof(decimal) || p_type == typeof(Guid) || Nullable.GetUnderlyingType(p_type) != null
                                      || ((ienum = p_type.GetInterface("IEnumerable")) == null
                                          && ! ((p_type.IsClass && ! p_type.IsArray) || p_type.BaseType == typeof(ValueType) || p_type.BaseType == typeof(object) || p_type.BaseType == typeof(MarshalByRefObject)))) {
 
@@ -338,6 +339,9 @@ public class FB_XML_DESERIALIZER {
                                                     } // if
                                                     else if (typeOfList == typeof(string) && genericAddMethodInfo != null) {
                                                         genericAddMethodInfo.Invoke(sub_obj, new object[] {input_xml.ReadString()});
+                                                    } // if
+                                                    else if ((typeOfList.IsPrimitive || typeOfList == typeof(decimal) || typeOfList == typeof(Guid)) && genericAddMethodInfo != null) {
+                                                        genericAddMethodInfo.Invoke(sub_obj, new object[] {TypeDescriptor.GetConverter(typeOfList).ConvertFromString(input_xml.ReadString())});
                                                     } // if
                                                     else if ((item_obj = Activator.CreateInstance(typeOfList)) != null) {
                                                         if (callback_delegate != null) {

@@ -16,22 +16,23 @@ namespace TalriVia
 		public int section_depth;
 
 		public MemoryStream ms;
+		public Encoding encoding;
 		
 		//**********  Construction  *************
 		
 		public XML_TEXT_TAGLIST( Encoding encoding )
 		{
-			xml_text_writer = new XmlTextWriter( ms = new MemoryStream(256), encoding );
+			xml_text_writer = new XmlTextWriter( ms = new MemoryStream(256), this.encoding = encoding );
 		}
 
 		public XML_TEXT_TAGLIST( int memory_stream_capacity, Encoding encoding )
 		{
-			xml_text_writer = new XmlTextWriter( ms = new MemoryStream(memory_stream_capacity), encoding );
+			xml_text_writer = new XmlTextWriter( ms = new MemoryStream(memory_stream_capacity), this.encoding = encoding );
 		}
 
 		public XML_TEXT_TAGLIST( MemoryStream memory_stream, Encoding encoding )
 		{
-			xml_text_writer = new XmlTextWriter( ms = memory_stream, encoding );
+			xml_text_writer = new XmlTextWriter( ms = memory_stream, this.encoding = encoding );
 		}
 
 		public XML_TEXT_TAGLIST( XmlTextWriter _xml_text_writer )
@@ -266,7 +267,8 @@ namespace TalriVia
 			if( encoding == null )
 				encoding = Encoding.Default;
 
-			return encoding.GetString( ms.ToArray() );
+			// A byte-order mark at the start is read, not returned as text
+			return new StreamReader( new MemoryStream( ms.ToArray() ), encoding ).ReadToEnd();
 
 
 		}	// GetText()
@@ -277,7 +279,7 @@ namespace TalriVia
 
 		public string GetText()
 		{
-			return GetText( Encoding.Default );
+			return GetText( encoding );
 
 		}	// GetText()
 
@@ -290,8 +292,7 @@ namespace TalriVia
 			// Flush pending output
 			xml_text_writer.Flush();
 
-			ms.Position = 0;
-			return new XmlTextReader( ms );
+			return new XmlTextReader( new MemoryStream( ms.ToArray() ) );
 
 
 		}	// GetXmlTextReader()
@@ -349,15 +350,15 @@ namespace TalriVia
 		//
 		//***** Description
 		//
-		// Access this class as a stream to a memory stream
+		// Access this class as a stream to a copy of the memory stream,
+		// so that later output is still added at its end
 		//
 		//**************************************************
 
 		public Stream GetStream()
 		{
 			xml_text_writer.Flush(); // Flush pending output
-			ms.Position = 0;
-			return ms;
+			return new MemoryStream( ms.ToArray() );
 		}
 
 		//**************************************************

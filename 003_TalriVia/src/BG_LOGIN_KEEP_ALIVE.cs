@@ -16,6 +16,7 @@ namespace TalriVia {
                 if (thread == null) {
                     //new stack size is 256k x86 - 512k x64
                     stop_event = new ManualResetEvent(false);
+                    stopping = false;
 
                     thread = new Thread(thread_ep, System.Environment.Is64BitProcess ? 524288 : 262144);
                     thread.IsBackground = true;

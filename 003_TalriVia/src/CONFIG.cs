@@ -294,6 +294,7 @@ class CONFIG {
 			Form frm = new Form();
 			frm.TopMost = true; // ...to 'give to us' so that we can give to the MessageBox that follows (otherwise MessageBox could end up beneath the command window)...
 			Program.show_error(frm, "Error saving updated configuration file.\r\n\r\n" + ex.Message + "\r\n\r\n" + cfg_filename);
+			frm.Dispose();
 		}
 	}
 

@@ -132,6 +132,10 @@ namespace TalriVia
                 {
                     last_error_str += ".\r\n\r\n" + wex.InnerException.Message + ".";
                 }
+                if (wex.Response != null)
+                {
+                    wex.Response.Close();
+                }
             }
             catch (Exception ex)
             {

@@ -103,6 +103,10 @@ namespace TalriVia
                     last_error_str += ".\r\n\r\n" + wex.InnerException.Message + ".";
                 }
                 last_error_num = -1;
+                if (wex.Response != null)
+                {
+                    wex.Response.Close();
+                }
             }
             catch (Exception ex)
             {

@@ -62,8 +62,8 @@ namespace TalriVia {
     public override void send_bg_request(HTTP_TAGLIST tl) {
       try {
         HttpWebRequest req = null;
-        // Background request with a 5 second timeout; failures are only logged.
-        tl.http_send(ref req, Program.global_config.ServerUrl, 5);
+        // Background request with a 5 second timeout to the server in use; failures are only logged.
+        tl.http_send(ref req, server_uri.OriginalString, 5);
       } catch (Exception ex) {
         log_write(ex.ToString());
       }

@@ -55,6 +55,7 @@ namespace TalriVia
             log("Run");
 
             string user_dir_path = Path.Combine(Environment.ExpandEnvironmentVariables("%USERPROFILE%"), "FAXability");
+            bool cas_started = false;
             try
             {
                 CMD_LINE_INFO cmd_line_info = new CMD_LINE_INFO(args);
@@ -73,6 +74,7 @@ namespace TalriVia
                 else
                 {
                     CAS.StartUp("CASTaglist.dll");
+                    cas_started = true;
                     string upload_file_name = Path.Combine(user_dir_path, "Local.PB");
                     // A missing file makes FileMode.Open throw; the outer catch then logs only the
                     // exception message.
@@ -168,7 +170,6 @@ namespace TalriVia
                             CAS.Delete(cas_taglist);
                         }
                     }
-                    CAS.ShutDown();
                 }
             }
             catch (Exception e)
@@ -177,6 +178,9 @@ namespace TalriVia
             }
             finally
             {
+                // Shut down here so that an exception after StartUp shuts down too.
+                if (cas_started)
+                    CAS.ShutDown();
                 log("Exit");
             }
 
@@ -294,6 +298,8 @@ namespace TalriVia
                 if (e.InnerException != null)
                     last_error_str = last_error_str + ".\r\n\r\n" + e.InnerException.Message + ".";
                 last_error_num = -1; // unknown error
+                if (e.Response != null)
+                    e.Response.Close();
             }
             catch (Exception ex)
             {

@@ -109,5 +109,13 @@ namespace TalriVia.Tests
             XmlDoc.SetElementText(root, "C", "added");
             Assert.Equal("<R><A>new</A><N> 42 </N><B>x1</B><C>added</C></R>", root.OuterXml);
         }
+
+        [Fact]
+        public void Tag_list_text_is_read_in_the_encoding_it_was_written_in()
+        {
+            var tl = new XML_TEXT_TAGLIST(Encoding.UTF8);
+            tl.AddTag("Name", "caf\u00e9");
+            Assert.Equal("<Name>caf\u00e9</Name>", tl.GetText());
+        }
     }
 }

@@ -291,7 +291,7 @@ namespace TalriVia.Security {
 
 			try {
 
-				MemoryStream ms = new MemoryStream(simple_unflip(bytes));
+				MemoryStream ms = new MemoryStream(simple_unflip((byte[])bytes.Clone()));
 
 				if (ms.ReadByte() == 1) {
 
@@ -412,7 +412,7 @@ namespace TalriVia.Security {
 
 				if (cert != null) {
 
-					MemoryStream ms = new MemoryStream(simple_unflip(bytes));
+					MemoryStream ms = new MemoryStream(simple_unflip((byte[])bytes.Clone()));
 
 					if (ms.ReadByte() == 1) {
 
@@ -489,7 +489,7 @@ namespace TalriVia.Security {
 		}
 
 		public static byte[] system_unprotect(byte[] bytes) {
-			return ProtectedData.Unprotect(simple_unflip(bytes), null, DataProtectionScope.LocalMachine);
+			return ProtectedData.Unprotect(simple_unflip((byte[])bytes.Clone()), null, DataProtectionScope.LocalMachine);
 		}
 
 		// scramble bytes in place with a rolling XOR key

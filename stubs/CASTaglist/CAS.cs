@@ -7,7 +7,7 @@
 //   BEGIN_SECTION       opens a nested section (dumped as a <BEGIN_SECTION> element)
 //   END_SECTION         closes it
 //   TAG<tab>TYPE<tab>VALUE
-//                       a tag; TYPE is a CAS_DATA_TYPE number (001 ConstsEnums.cs): 1 STRING,
+//                       a tag; TYPE is a CAS_DATA_TYPE number (TalriVia/ConstsEnums.cs): 1 STRING,
 //                       2 INT, 6 TAGID (VALUE is a tag name), 8193 DWORD. VALUE runs to the end
 //                       of the line.
 //   Empty lines are skipped. Any other line, another type, a value that does not parse or an

@@ -199,11 +199,7 @@ namespace TalriVia
         /// </summary>
         public const Int32 DATE_TIME = 5;
         public const Int32 TAGID = 6;
-        /// <summary>
-        /// FUNCTION_CALL is written in decimal; 4096 equals 0x1000, so FUNCTION_RESP follows it
-        /// directly at 0x1001.
-        /// </summary>
-        public const Int32 FUNCTION_CALL = 4096;
+        public const Int32 FUNCTION_CALL = 0x1000;
         public const Int32 FUNCTION_RESP = 0x1001;
         public const Int32 INI_KEY = 0x2000;
         public const Int32 DWORD = 0x2001;

@@ -191,7 +191,7 @@ namespace TalriVia {
             StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             Text = ".";
             TopMost = true;
-            FormClosing += NewUserLogon_FormClosing;
+            FormClosing += ActiveMessageDialog_FormClosing;
             Shown += ActiveMessageDialog_Shown;
             LoginGroupBox.ResumeLayout(false);
             panel1.ResumeLayout(false);

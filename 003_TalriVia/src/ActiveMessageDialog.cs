@@ -31,7 +31,7 @@ namespace TalriVia
             }
 
             // add list items into the list view
-            Text = "Send Document to Fax Server";
+            Text = Program.APP_TITLE;
             DateTime created_on_utc;
             for (int i=0; i < active_msg_node_list.Count; ++i) {
                 XmlNode xn = active_msg_node_list[i];
@@ -56,7 +56,7 @@ namespace TalriVia
         /// The image is detached before the bitmap is disposed so the PictureBox never paints a
         /// disposed bitmap.
         /// </summary>
-        private void NewUserLogon_FormClosing(object sender, FormClosingEventArgs e) {
+        private void ActiveMessageDialog_FormClosing(object sender, FormClosingEventArgs e) {
             // clear out the icon
             this.icon_pb.Image = null;
 

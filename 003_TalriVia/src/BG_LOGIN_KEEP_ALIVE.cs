@@ -71,8 +71,8 @@ namespace TalriVia {
                     if (tl != null) {
                         XmlDocument xml_doc = tl.end_function_call_server(ref web_request, Program.global_config.ServerUrl, 0);
                         if (xml_doc == null || !tl.get_status(xml_doc, "NSXResponse/RefreshIdResponse")) {
-                            // 19988536 drops the login id so later requests do not reuse it.
-                            if (tl.last_error_num == 19988536) {
+                            // An invalid login id is dropped so later requests do not reuse it.
+                            if (tl.last_error_num == NSX_CLIENT_MFA.INVALID_LOGIN_ID) {
                                 Program.global_config.nsx_login_id = null;
                             }
                             Program.log_write("RefreshId: " + tl.last_error_str);

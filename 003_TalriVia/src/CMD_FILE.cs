@@ -108,8 +108,8 @@ namespace TalriVia {
                 // Either element name is accepted; the first one that parses true wins, and a
                 // missing or unparsable value counts as false.
                 string[] setting = { "DeleteCmdFile", "DeleteCommandFile" };
-                foreach (string i in setting) {
-                    if (Program.parse_bool(XmlDoc.GetElementText(doc_node, i), false)) return true;
+                foreach (string name in setting) {
+                    if (Program.parse_bool(XmlDoc.GetElementText(doc_node, name), false)) return true;
                 }
 
                 return false;

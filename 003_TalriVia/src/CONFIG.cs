@@ -205,7 +205,7 @@ class CONFIG {
 				frm.TopMost = true; // ...to 'give to us' so that we can give to the MessageBox that follows (otherwise MessageBox could end up beneath the command window)...
 
 				if (MessageBox.Show(frm, get_AppToRun_not_found_err_str(app_to_run) + "\r\n\r\nWould you like to select one now?",
-						"Send Document to Fax Server", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes) {
+						Program.APP_TITLE, MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes) {
 					using (OpenFileDialog file_dlg = new OpenFileDialog()) {
 						file_dlg.Filter = "Applications (*.exe)|*.exe|All files (*.*)|*.*";
 						file_dlg.CheckFileExists = true;

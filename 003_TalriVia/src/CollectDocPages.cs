@@ -29,7 +29,7 @@ partial class CollectDocPages : Form {
 
 		InitializeComponent();
 
-		this.Text = "Send Document to Fax Server: Collecting Pages";
+		this.Text = Program.APP_TITLE + ": Collecting Pages";
 
 		FORM_LOCATION.restore_previous_location(this, config.CollectPagesWindow);
 
@@ -61,17 +61,17 @@ partial class CollectDocPages : Form {
 			TopMost = false;
 			Application.DoEvents();
 		}
-		string[] igi_files;
+		string[] file_names;
 		bool timer_stopped = false;
 		// All pending file names are drained in one tick. The timer is stopped first because
 		// DoEvents in show_page_count could otherwise run this handler again while files are being
 		// appended.
-		while ((igi_files = ipc.get_names()) != null) {
+		while ((file_names = ipc.get_names()) != null) {
 			if (!timer_stopped) {
 				timer1.Stop();
 				timer_stopped = true;
 			}
-			foreach (string filename in igi_files) {
+			foreach (string filename in file_names) {
 				append_tiff_file(filename);
 			}
 		}

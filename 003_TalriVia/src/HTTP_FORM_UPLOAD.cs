@@ -40,7 +40,7 @@ namespace TalriVia
                 http = (HttpWebRequest)WebRequest.Create(requestUri);
                 http.Method = "POST";
                 http.ContentType = "multipart/form-data; boundary=" + boundary;
-                http.UserAgent = "SendDoc/1.0";
+                http.UserAgent = Program.USER_AGENT;
 
                 StringBuilder formData = new StringBuilder();
 

@@ -68,7 +68,7 @@ namespace TalriVia
                 http.KeepAlive = true;
                 http.Method = "POST";
                 http.ContentType = "text/xml";
-                http.UserAgent = "SendDoc/1.0";
+                http.UserAgent = Program.USER_AGENT;
                 // A zero timeout keeps the HttpWebRequest default.
                 if (seconds_timeout != 0)
                 {

@@ -12,11 +12,11 @@ namespace TalriVia {
         public HttpWebRequest web_request;
 
         /// <summary>
-        /// Only error 19988548 on a parsed reply counts; logins_attempted makes this return true
-        /// once and then false, so one failed re-login cannot loop.
+        /// Only ACCESS_DENIED_LOGIN_REQUIRED on a parsed reply counts; logins_attempted makes this
+        /// return true once and then false, so one failed re-login cannot loop.
         /// </summary>
         public bool is_login_required(HTTP_TAGLIST tl, XmlDocument xml_doc) {
-            if ((xml_doc != null) && (tl.last_error_num == 19988548)) {
+            if ((xml_doc != null) && (tl.last_error_num == NSX_CLIENT_MFA.ACCESS_DENIED_LOGIN_REQUIRED)) {
                 //This function will tell the caller to retry the first time it is called.
                 //After the first time, it will reset logins_attempted and return false.
                 if (logins_attempted++ == 0) {
@@ -40,11 +40,11 @@ namespace TalriVia {
                 Program.global_config.nsx_login_id = null;
 
                 XmlDocument xml_doc = null;
-                // Tries the last used server with argument 8; on a failed connection it clears
-                // that entry and asks again, and breaks out once none is left.
+                // Tries the last used server with an 8 second timeout; on a failed connection it
+                // clears that entry and asks again, and breaks out once none is left.
                 while (true) {
                     tl = new HTTP_TAGLIST(Program.global_config, "NSX", "Login");
-                    tl.AddTag("ClientInfo", ";APP=SendDoc/1.0");
+                    tl.AddTag("ClientInfo", ";APP=" + Program.USER_AGENT);
                     if (!string.IsNullOrEmpty(Program.global_config.LoginCookie)) tl.AddTag("Cookie", Program.global_config.LoginCookie);
 
                     //Normal connection
@@ -71,14 +71,14 @@ namespace TalriVia {
                         return null;
                     }
 
-                    // 19988550 starts a separate MFA session; a null result means that session is
-                    // already logged in.
-                    if (tl.last_error_num == 19988550) {
+                    // ACCESS_DENIED_AUTH_REQUIRED starts a separate MFA session; a null result means
+                    // that session is already logged in.
+                    if (tl.last_error_num == NSX_CLIENT_MFA.ACCESS_DENIED_AUTH_REQUIRED) {
                         Program.log_write("Login requires MFA...");
                         if ((tl.last_error_str = mfa_login(parent)) == null) return null;
                         Program.log_write("Failed MFA login: " + tl.last_error_str);
                     }
-                    else if (tl.last_error_num == 19988556) {
+                    else if (tl.last_error_num == NSX_CLIENT_MFA.ACCESS_DENIED_AUTH_CONFIG_REQUIRED_TOTP) {
                         using (MFATOTPDialog mfa_totp_dialog = new MFATOTPDialog(new SEND_DOC_MFA_CON())) {
                             if (mfa_totp_dialog.ShowDialog(parent) != DialogResult.OK) return tl.last_error_str;
                         }
@@ -108,7 +108,7 @@ namespace TalriVia {
                 Program.global_config.nsx_login_id = null;
 
                 HTTP_TAGLIST tl = new HTTP_TAGLIST(Program.global_config, "NSX", "MFAOpenSession");
-                tl.AddTag("ClientInfo", ";APP=SendDoc/1.0");
+                tl.AddTag("ClientInfo", ";APP=" + Program.USER_AGENT);
 
                 XmlDocument xml_doc = tl.end_function_call_server(ref web_request, Program.global_config.ServerUrl, 0);
                 if (xml_doc == null || !tl.get_status(xml_doc, "NSXResponse/MFAOpenSessionResponse")) return tl.last_error_str;

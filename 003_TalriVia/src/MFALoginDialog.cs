@@ -143,11 +143,11 @@ class MFALoginDialog : Form
 				if (document == null || !tl.mfa_get_status(document.DocumentElement, "MFASendOTPResponse")) {
 					NSX_CLIENT_MFA.show_error(this, ncc, tl.last_error_str + NSX_CLIENT_MFA.NewLineDouble + ncc.server_uri.OriginalString);
 					switch (tl.last_error_num) {
-						case 19988536: // invalid session
+						case NSX_CLIENT_MFA.INVALID_LOGIN_ID:
 							// Setting DialogResult closes the modal dialog.
 							DialogResult = DialogResult.Cancel;
 							break;
-						case 19988551: // requested mfa
+						case NSX_CLIENT_MFA.MAX_OTP_REQUESTS:
 							myTabControl1.SelectedIndex = 1;
 							break;
 					}
@@ -188,7 +188,7 @@ class MFALoginDialog : Form
 			ncc.log_write(document, ncc.server_uri, false);
 			if (document == null || !tl.mfa_get_status(document.DocumentElement, "MFALoginResponse")) {
 				NSX_CLIENT_MFA.show_error(this, ncc, tl.last_error_str + NSX_CLIENT_MFA.NewLineDouble + ncc.server_uri.OriginalString);
-				if (tl.last_error_num == 19988536)
+				if (tl.last_error_num == NSX_CLIENT_MFA.INVALID_LOGIN_ID)
 					DialogResult = DialogResult.Cancel;
 			} else {
 				// The dialog reports OK only after the login id and cookie from the response are

@@ -63,7 +63,7 @@ namespace TalriVia
                 ncc.log_write(rec_xml, ncc.server_uri, false);
                 if (rec_xml == null || !tl.mfa_get_status(rec_xml.DocumentElement, "MFAUtilResponse"))
                 {
-                    show_error(parent, ncc, tl.last_error_str + System.Environment.NewLine + System.Environment.NewLine + ncc.server_uri.OriginalString);
+                    show_error(parent, ncc, tl.last_error_str + NewLineDouble + ncc.server_uri.OriginalString);
                     return null;
                 }
                 return tl;

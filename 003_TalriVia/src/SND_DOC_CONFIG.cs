@@ -241,12 +241,12 @@ namespace TalriVia
         {
             get
             {
-                string url;
+                string login_id;
                 lock (this)
                 {
-                    url = _nsx_login_id;
+                    login_id = _nsx_login_id;
                 }
-                return url;
+                return login_id;
             }
             set 
             {
@@ -281,16 +281,16 @@ namespace TalriVia
 
             log.AppendLine("Locate default browser");
 
-            string prog_id = null;
+            string open_command = null;
             try
             {
                 // First look for the browser registered for the current user
                 log.AppendLine(string.Format("Open HKCU\\{0}", "SOFTWARE\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\http\\UserChoice"));
                 // If the key or the value is missing, this throws; the catch just logs it, and the
                 // lookup falls through to the HKCR HTTP handler.
-                using (RegistryKey reg_progids = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\http\\UserChoice", false))
+                using (RegistryKey reg_user_choice = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\http\\UserChoice", false))
                 {
-                    string prog_id_value = reg_progids.GetValue("ProgId", string.Empty).ToString();
+                    string prog_id_value = reg_user_choice.GetValue("ProgId", string.Empty).ToString();
                     if (prog_id_value.Length > 0)
                     {
                         log.AppendLine("ProgId=" + prog_id_value);
@@ -298,8 +298,8 @@ namespace TalriVia
                         log.AppendLine(string.Format("Open HKCR\\{0}", reg_subkey));
                         using (RegistryKey reg_html_command = Registry.ClassesRoot.OpenSubKey(reg_subkey, false))
                         {
-                            prog_id = reg_html_command.GetValue(null, string.Empty).ToString();
-                            log.AppendLine("Command=" + prog_id);
+                            open_command = reg_html_command.GetValue(null, string.Empty).ToString();
+                            log.AppendLine("Command=" + open_command);
                         }
                     }
                 }
@@ -311,18 +311,18 @@ namespace TalriVia
             try
             {
                 // If not found look for the default browser
-                if (string.IsNullOrEmpty(prog_id))
+                if (string.IsNullOrEmpty(open_command))
                 {
                     log.AppendLine(string.Format("Open HKCR\\{0}", "HTTP\\shell\\open\\command"));
                     using (RegistryKey reg_html_command = Registry.ClassesRoot.OpenSubKey("HTTP\\shell\\open\\command", false))
                     {
-                        prog_id = reg_html_command.GetValue(null, string.Empty).ToString();
-                        log.AppendLine("Command=" + prog_id);
+                        open_command = reg_html_command.GetValue(null, string.Empty).ToString();
+                        log.AppendLine("Command=" + open_command);
                     }
                 }
                 // If the HKCR key is missing too, the exception below is logged and null is
                 // returned.
-                if (prog_id.Length == 0)
+                if (open_command.Length == 0)
                 {
                     log.Append("No default found!");
                 }
@@ -332,24 +332,24 @@ namespace TalriVia
                     // A quoted executable path has its quotes removed, and scanning for a space
                     // starts at the end of the unquoted path. So "\"C:\\a b\\x.exe\" -u %1" splits
                     // into app C:\a b\x.exe and args -u %1.
-                    if (prog_id[0] == '\"')
+                    if (open_command[0] == '\"')
                     {
-                        for (int j = 1; j < prog_id.Length; j++)
+                        for (int j = 1; j < open_command.Length; j++)
                         {
-                            if (prog_id[j] == '\"')
+                            if (open_command[j] == '\"')
                             {
-                                prog_id = prog_id.Substring(1, j - 1) + prog_id.Substring(j + 1);
+                                open_command = open_command.Substring(1, j - 1) + open_command.Substring(j + 1);
                                 i = j - 1;
                                 break;
                             }
                         }
                     }
-                    while (i < prog_id.Length)
+                    while (i < open_command.Length)
                     {
-                        if (prog_id[i] == ' ')
+                        if (open_command[i] == ' ')
                         {
-                            app = prog_id.Substring(0, i);
-                            app_cmd_line = prog_id.Substring(i + 1).Trim();
+                            app = open_command.Substring(0, i);
+                            app_cmd_line = open_command.Substring(i + 1).Trim();
                             break;
                         }
                         i++;
@@ -358,7 +358,7 @@ namespace TalriVia
                     // arguments.
                     if (app == null)
                     {
-                        app = prog_id;
+                        app = open_command;
                         app_cmd_line = string.Empty;
                     }
                     log.AppendLine("app=" + app);
@@ -385,7 +385,7 @@ namespace TalriVia
                 using (Form topmost_form = new Form() { TopMost = true })
                 {
                     if (MessageBox.Show(topmost_form, get_AppToRun_not_found_err_str(app_to_run) + "\r\n\r\nWould you like to select one now?",
-                        "Send Document to Fax Server", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
+                        Program.APP_TITLE, MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
                     {
                         using (OpenFileDialog d = new OpenFileDialog())
                         {

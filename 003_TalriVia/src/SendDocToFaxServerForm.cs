@@ -596,7 +596,7 @@ namespace TalriVia
 						
 					case THREAD_STAGE.ConfirmingAppHasDocument:
 						{
-							bool local_confirm_result;
+							bool confirm_finished;
 
 							lockTaken = false;
 							try
@@ -604,14 +604,14 @@ namespace TalriVia
 								Monitor.Enter(this, ref lockTaken);
 								// Unknown means the confirm thread is still running. Any other
 								// value means it has finished.
-								local_confirm_result = this.confirm_result != CONFIRM_RESULT.Unknown;
+								confirm_finished = this.confirm_result != CONFIRM_RESULT.Unknown;
 							}
 							finally
 							{
 								if (lockTaken) Monitor.Exit(this);
 							}
 
-							if (local_confirm_result)
+							if (confirm_finished)
 							{
 								stop_thread();
 
@@ -846,7 +846,7 @@ namespace TalriVia
 						if (add_phase)
 						{
 							add_phase = false;
-							XmlNodeList message_list = message_list = req.response_node.SelectNodes("Img");
+							XmlNodeList message_list = req.response_node.SelectNodes("Img");
 							if (message_list.Count > 0)
 							{
 								// A single pending message with zero pages is joined without

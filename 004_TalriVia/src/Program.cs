@@ -99,8 +99,8 @@ namespace TalriVia
 
                             // TAGLIST becomes the first child of the root, and PB_ENTRIES_INFO is
                             // placed directly after it.
-                            XmlNode xml_head_frst = xml_head.InsertBefore(xml_tag_list.CreateElement("TAGLIST"), xml_head.FirstChild);
-                            xml_head.InsertAfter(xml_tag_list.CreateElement("PB_ENTRIES_INFO"), xml_head_frst);
+                            XmlNode xml_head_first = xml_head.InsertBefore(xml_tag_list.CreateElement("TAGLIST"), xml_head.FirstChild);
+                            xml_head.InsertAfter(xml_tag_list.CreateElement("PB_ENTRIES_INFO"), xml_head_first);
 
                             XmlNode xml_delete;
                             // Removes every direct DEBUG child of the root; SelectSingleNode finds
@@ -152,8 +152,8 @@ namespace TalriVia
                             http_taglist.EndSection();
                             http_taglist.EndSection();
 
-                            HttpWebRequest uri = null;
-                            XmlDocument xml_response = http_taglist.http_send(ref uri, new Uri(cmd_line_info.Url));
+                            HttpWebRequest web_request = null;
+                            XmlDocument xml_response = http_taglist.http_send(ref web_request, new Uri(cmd_line_info.Url));
                             if (xml_response != null && http_taglist.get_status(xml_response, "NetSatEx/AddQFileResponse"))
                             {
                                 log("Successful upload");
@@ -217,7 +217,7 @@ namespace TalriVia
 
                 // The whole file must come back from one Read, or it is treated as corrupted. The
                 // int cast limits the file to under 2 GB.
-                if (fs.Read(file_buffer, 0, file_buffer.Length) != (int)file_buffer.Length)
+                if (fs.Read(file_buffer, 0, file_buffer.Length) != file_buffer.Length)
                 {
                     throw new Exception("File is corrupted");
                 }
@@ -324,16 +324,16 @@ namespace TalriVia
         {
             try
             {
-                int t = 0;
+                int step = 0;
                 do
                 {
-                    if (t == 0)
+                    if (step == 0)
                     {
                         string xml_path = "*/" + response_name;
 
                         int slash_index = response_name.LastIndexOf('/');
                         if (slash_index == -1)
-                            t++;
+                            step++;
                         else
                             response_name = response_name.Substring(0, slash_index);
 
@@ -345,7 +345,7 @@ namespace TalriVia
                     else
                     {
                         response_node = xml_doc;
-                        t = -1; // Done
+                        step = -1; // Done
                     }
 
                     if (response_node != null)
@@ -371,7 +371,7 @@ namespace TalriVia
                         }
                     }
                 }
-                while (t >= 0);
+                while (step >= 0);
             }
             catch (Exception) { }
 

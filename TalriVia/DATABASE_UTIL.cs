@@ -49,7 +49,7 @@ namespace TalriVia
 
         /// <summary> A timeout may be specified, but be sure to call try/catch around operations that make SQL calls for the timeout exception.
         /// </summary>
-        public int command_timeout_seconds = -1;
+        public int command_timeout_seconds = DEFAULT_COMMAND_TIMEOUT_SECONDS;
 		public string last_error_str;
 		/// <summary>
 		/// Starts as Fatal, not Success, until clear_last_errors is called.

@@ -376,14 +376,14 @@ namespace TalriVia
                     if (ODBCDLL.sql_ok(ODBCDLL.SQLAllocHandle(ODBCDLL.SQL_HANDLE_DBC, env_handle, out connection_handle)))
                     {
                         StringBuilder sb = new StringBuilder(1024);
-                        int outCon;
+                        int conn_str_out_length;
                         if (ODBCDLL.sql_ok(ODBCDLL.SQLDriverConnect(connection_handle,
                                                                     0/*no main windows handle*/,
                                                                     odbc_con.ConnectionString,
                                                                     odbc_con.ConnectionString.Length + 1,
                                                                     sb,
                                                                     sb.Capacity,
-                                                                    out outCon,
+                                                                    out conn_str_out_length,
                                                                     ODBCDLL.SQL_DRIVER_NOPROMPT)))
                         {
                             uint stmt_handle;
@@ -635,13 +635,13 @@ namespace TalriVia
                                     while (--col_index >= 0)
                                     {
                                         string str = columns_array[col_index];
-                                        int i1 = str.IndexOf('"');
-                                        if (i1 >= 0)
+                                        int quote_start = str.IndexOf('"');
+                                        if (quote_start >= 0)
                                         {
-                                            int i2 = str.IndexOf('"', i1 + 1);
-                                            if (i2 > 0)
+                                            int quote_end = str.IndexOf('"', quote_start + 1);
+                                            if (quote_end > 0)
                                             {
-                                                columns_array[col_index] = str.Substring(i1 + 1, i2 - (i1 + 1));
+                                                columns_array[col_index] = str.Substring(quote_start + 1, quote_end - (quote_start + 1));
                                             }
                                         }
                                     }
@@ -845,7 +845,7 @@ namespace TalriVia
 
         public override bool modify_record(string table_name, string where_str, string[] columns, string[] values)
         {
-            bool add_success = false;
+            bool modify_success = false;
 
             last_cmd_text = string.Empty;
             try
@@ -876,7 +876,7 @@ namespace TalriVia
                 current_cmd = odbc_con.CreateCommand();
                 current_cmd.CommandText = last_cmd_text = cmd_str.ToString();
                 rows_affected = current_cmd.ExecuteNonQuery();
-                add_success = true;
+                modify_success = true;
             }
             catch (Exception e)
             {
@@ -884,7 +884,7 @@ namespace TalriVia
             }
 
             current_cmd = null;
-            return add_success;
+            return modify_success;
         }
 
         public override bool modify_record_many(DATABASE_MODIFY_MANY modify_many)

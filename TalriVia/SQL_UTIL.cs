@@ -670,8 +670,7 @@ namespace TalriVia
 					{
 						if (string.IsNullOrEmpty(this.application_name))
 							this.application_name = process_name;
-						string s = get_connection_string(m_server_name, m_user_name, m_user_password, database_name, m_use_pooled_connections, m_connect_timeout_seconds, application_name);
-						this.sql_con.ConnectionString = s;
+						this.sql_con.ConnectionString = get_connection_string(m_server_name, m_user_name, m_user_password, database_name, m_use_pooled_connections, m_connect_timeout_seconds, application_name);
 						this.m_database_name = database_name;
 					}
 
@@ -806,7 +805,7 @@ namespace TalriVia
 			//Adding a timeout to the Select can help performance
 			SqlCommand cmd = sql_con.CreateCommand();
 			// -1 keeps the SqlCommand default timeout.
-			if (this.command_timeout_seconds != -1)
+			if (this.command_timeout_seconds != DEFAULT_COMMAND_TIMEOUT_SECONDS)
 				cmd.CommandTimeout = this.command_timeout_seconds;
 			return cmd;
 		}
@@ -850,12 +849,11 @@ namespace TalriVia
 					se = (SqlException)(e = e.InnerException);
 
 				int err = se.Number;
-				int i;
 				if (get_error_type_callback != null)
 					error_type = get_error_type_callback(err);
-				else if ((i = Array.IndexOf(errors_for_retry, err)) >= 0)
+				else if (Array.IndexOf(errors_for_retry, err) >= 0)
 					error_type = ERROR_TYPE.Retry;
-				else if ((i = Array.IndexOf(errors_for_failover, err)) >= 0)
+				else if (Array.IndexOf(errors_for_failover, err) >= 0)
 					error_type = ERROR_TYPE.Failover;
 				else
 				{
@@ -1150,8 +1148,8 @@ namespace TalriVia
 						foreach (object[] row in data)
 						{
 							//0=SPID, 6=DBName
-							string s = (string)row[6];
-							if (s != null && string.Compare(s.Trim(), database_name, true) == 0)
+							string db_name = (string)row[6];
+							if (db_name != null && string.Compare(db_name.Trim(), database_name, true) == 0)
 								cmd += "KILL " + row[0].ToString() + ";";
 						}
 						this.current_cmd = this.create_command() as SqlCommand;
@@ -1261,7 +1259,7 @@ namespace TalriVia
 			{
 				List<SMALL_PROPS> list = new List<SMALL_PROPS>();
 				//Fetch the table columns
-				Dictionary<string, SMALL_PROPS> name_to_column_ = new Dictionary<string, SMALL_PROPS>(StringComparer.OrdinalIgnoreCase);
+				Dictionary<string, SMALL_PROPS> name_to_column = new Dictionary<string, SMALL_PROPS>(StringComparer.OrdinalIgnoreCase);
 				using (SqlCommand cmd = this.current_cmd = this.create_command() as SqlCommand)
 				{
 					//columns: 3=Column_name, 5=Type, 6=Length, 7=Precision, 8=Scale, 15=Ordinal_Position 
@@ -1283,7 +1281,7 @@ namespace TalriVia
 							s.Add(prop_Size, len);
 							s.Add(prop_Default, dr.GetValue(12));
 							list.Add(s);
-							name_to_column_[s.get_str(prop_Name)] = s;
+							name_to_column[s.get_str(prop_Name)] = s;
 						}
 						dr.Close();
 					}
@@ -1304,10 +1302,10 @@ namespace TalriVia
 							string props = dr.GetString(1);
 							string column_name = dr.GetString(2);
 							SMALL_PROPS index_props = null;
-							bool v = false; //true for primary or unique
+							bool is_primary_or_unique = false;
 
 							if (column_name != null)
-								name_to_column_.TryGetValue(column_name, out index_props);
+								name_to_column.TryGetValue(column_name, out index_props);
 
 							foreach (string p in props.Split(','))
 							{
@@ -1324,7 +1322,7 @@ namespace TalriVia
 											index_props.Add(prop_PrimaryKeyName, index_name);
 										}
 										catch { }
-										v = true;
+										is_primary_or_unique = true;
 									}
 								}
 								else if (p.IndexOf("unique", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -1337,14 +1335,14 @@ namespace TalriVia
 											index_props.Add(prop_UniqueName, index_name);
 										}
 										catch { }
-										v = true;
+										is_primary_or_unique = true;
 									}
 								}
 							}
 							// Indexes that are neither primary nor unique are collected by name
 							// with the description after the first space or tab stripped. The list
 							// is attached to the first column only.
-							if (!v)
+							if (!is_primary_or_unique)
 							{
 								// Add throws when the column is already in another such index.
 								if (index_props != null)
@@ -1425,7 +1423,7 @@ namespace TalriVia
 				last_cmd_text = this.current_cmd.CommandText = "ALTER TABLE " + table_name + " " + function + " " + column;
 				// create_command has already applied this timeout. Setting it again has no extra
 				// effect.
-				if (this.command_timeout_seconds != -1)
+				if (this.command_timeout_seconds != DEFAULT_COMMAND_TIMEOUT_SECONDS)
 					this.current_cmd.CommandTimeout = this.command_timeout_seconds;
 				this.current_cmd.ExecuteNonQuery();
 				this.clear_last_errors();
@@ -1933,10 +1931,9 @@ namespace TalriVia
 
 				// Write of 64KB buffer of data
 				int read_size, buff_offset, buff_size;
-				byte[] buffer;
 				// The buffer is handed back each pass with the free space after any carried-over
 				// data. A read of 0 ends the input.
-				while ((read_size = fs.Read(buffer = write_to_column.get_byte_buffer(out buff_offset, out buff_size), buff_offset, buff_size)) > 0)
+				while ((read_size = fs.Read(write_to_column.get_byte_buffer(out buff_offset, out buff_size), buff_offset, buff_size)) > 0)
 				{
 					write_to_column.put_write_buffer(read_size);
 				}
@@ -1963,8 +1960,7 @@ namespace TalriVia
 
 				// Write of 64KB buffer of data
 				int read_size, buff_offset, buff_size;
-				byte[] buffer;
-				while ((read_size = fs.Read(buffer = write_to_column.get_byte_buffer(out buff_offset, out buff_size), buff_offset, buff_size)) > 0)
+				while ((read_size = fs.Read(write_to_column.get_byte_buffer(out buff_offset, out buff_size), buff_offset, buff_size)) > 0)
 				{
 					write_to_column.put_write_buffer(read_size);
 				}
@@ -1990,8 +1986,7 @@ namespace TalriVia
 
 				// Write of 64KB buffer of data
 				int read_size, buff_offset, buff_size;
-				char[] buffer;
-				while ((read_size = sr.Read(buffer = write_to_column.get_char_buffer(out buff_offset, out buff_size), buff_offset, buff_size)) > 0)
+				while ((read_size = sr.Read(write_to_column.get_char_buffer(out buff_offset, out buff_size), buff_offset, buff_size)) > 0)
 				{
 					write_to_column.put_write_buffer(read_size);
 				}
@@ -2016,8 +2011,7 @@ namespace TalriVia
 
 				// Write of 64KB buffer of data
 				int read_size, buff_offset, buff_size;
-				char[] buffer;
-				while ((read_size = tr.ReadChars(buffer = write_to_column.get_char_buffer(out buff_offset, out buff_size), buff_offset, buff_size)) > 0)
+				while ((read_size = tr.ReadChars(write_to_column.get_char_buffer(out buff_offset, out buff_size), buff_offset, buff_size)) > 0)
 				{
 					write_to_column.put_write_buffer(read_size);
 				}
@@ -2189,8 +2183,7 @@ namespace TalriVia
 					current_cmd = create_command() as SqlCommand;
 					current_cmd.CommandText = "SELECT @@ERROR;DBCC OUTPUTBUFFER (" + spid.ToString() + ")";
 					sb.Append("DEBUG -------------------------\r\n");
-					long off, buff;
-					byte data;
+					long off, read_size;
 					using (SqlDataReader dr = current_cmd.ExecuteReader(CommandBehavior.SequentialAccess))
 					{
 						this.current_cmd = null;
@@ -2248,22 +2241,21 @@ namespace TalriVia
 										{
 											byte[] buffer = new byte[8192];
 											off = 0;
-											while ((buff = dr.GetBytes(i, off, buffer, 0, buffer.Length)) > 0)
+											while ((read_size = dr.GetBytes(i, off, buffer, 0, buffer.Length)) > 0)
 											{
 												// Only the first 16 bytes of each 8 KB piece are
 												// shown as hex, with "..." for the rest. The total
 												// length follows.
-												for (int j = 0, j2; j < (j2 = buff > 16 ? 16 : (int)buff); ++j)
+												for (int j = 0; j < (read_size > 16 ? 16 : (int)read_size); ++j)
 												{
-													data = buffer[j];
-													sb.Append(data.ToString("X2") + " ");
+													sb.Append(buffer[j].ToString("X2") + " ");
 												}
-												if (buff > 16)
+												if (read_size > 16)
 													sb.Append("...");
-												off += buff;
+												off += read_size;
 												// A short read means the value is exhausted, so
 												// another GetBytes call is not needed.
-												if (buff < buffer.Length)
+												if (read_size < buffer.Length)
 													break;
 											}
 											sb.Append("\r\nBinary: " + off.ToString());
@@ -2361,26 +2353,26 @@ namespace TalriVia
 		public static string get_connection_string(string server_name, string user_name, string user_password, string database_name, bool pooling, int connect_seconds, string app_name)
 		{
 			// refer to : http://msdn.microsoft.com/en-us/library/system.data.sqlclient.sqlconnection.connectionstring(v=vs.110).aspx
-			string ss = "Persist Security Info=False";
+			string connection_string = "Persist Security Info=False";
 			if (!string.IsNullOrEmpty(user_name))
 			{
-				ss += ";User ID=" + user_name;
+				connection_string += ";User ID=" + user_name;
 				if (user_password != null)
-					ss += ";Pwd=" + user_password;
+					connection_string += ";Pwd=" + user_password;
 			}
 			else
-				ss += ";Integrated Security=SSPI";
-			ss += ";Server=" + (server_name);
+				connection_string += ";Integrated Security=SSPI";
+			connection_string += ";Server=" + (server_name);
 			if (!string.IsNullOrEmpty(database_name))
-				ss += ";Database=" + (database_name);
+				connection_string += ";Database=" + (database_name);
 			if (pooling == false)
-				ss += ";Pooling=False";
+				connection_string += ";Pooling=False";
 			// 0 leaves the driver's default connect timeout.
 			if (connect_seconds != 0)
-				ss += ";Connect Timeout=" + connect_seconds;
+				connection_string += ";Connect Timeout=" + connect_seconds;
 			if (!string.IsNullOrEmpty(app_name))
-				ss += ";App=" + app_name;
-			return ss;
+				connection_string += ";App=" + app_name;
+			return connection_string;
 		}
 
 		private object[] execute_reader_and_return_data(object[] first_record)

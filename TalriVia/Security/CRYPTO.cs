@@ -106,8 +106,8 @@ namespace TalriVia.Security {
 				return pk.GetBytes(KEY_LENGTH);
 		}
 
-		public static byte[] create_key(byte[] salt, string password, int interations = 1000, string hash_algorithm = null) {
-			return create_key(salt, Utils.utf8_no_bom.GetBytes(password), interations, hash_algorithm);
+		public static byte[] create_key(byte[] salt, string password, int iterations = 1000, string hash_algorithm = null) {
+			return create_key(salt, Utils.utf8_no_bom.GetBytes(password), iterations, hash_algorithm);
 		}
 
 		public static byte[] create_random_bytes(int length) {
@@ -168,7 +168,7 @@ namespace TalriVia.Security {
 
 			// encrypt
 
-			byte[] IV = create_random_bytes(16);
+			byte[] IV = create_random_bytes(IV_LENGTH);
 
 			byte[] encrypted_bytes = encrypt(clear_bytes, IV, KeyBytes);
 
@@ -179,7 +179,7 @@ namespace TalriVia.Security {
 			MemoryStream wrapped_ms = new MemoryStream(wrapped_bytes);
 
 			wrapped_ms.WriteByte(1);
-			wrapped_ms.Write(IV, 0, 16);
+			wrapped_ms.Write(IV, 0, IV_LENGTH);
 			wrapped_ms.Write(encrypted_bytes, 0, encrypted_bytes.Length);
 
 			return Convert.ToBase64String(simple_flip(wrapped_bytes));
@@ -202,7 +202,7 @@ namespace TalriVia.Security {
 
 					BinaryReader br = new BinaryReader(ms);
 
-					byte[] IV = br.ReadBytes(16);
+					byte[] IV = br.ReadBytes(IV_LENGTH);
 
 					// Everything after the format byte and IV is ciphertext.
 					byte[] encrypted_bytes = br.ReadBytes(wrapped_bytes.Length - 17);
@@ -268,19 +268,19 @@ namespace TalriVia.Security {
 
 			// encrypt
 
-			byte[] key_salt = create_random_bytes(16);
+			byte[] key_salt = create_random_bytes(SALT_LENGTH);
 
 			byte[] encryption_key = create_key(key_salt, password, iterations, hash_algorithm);
 
-			byte[] IV = create_random_bytes(16);
+			byte[] IV = create_random_bytes(IV_LENGTH);
 
 			byte[] encrypted_bytes = encrypt(wrapped_bytes, IV, encryption_key);
 
 			// wrap
 
 			ms.WriteByte(1);
-			ms.Write(key_salt, 0, 16);
-			ms.Write(IV, 0, 16);
+			ms.Write(key_salt, 0, SALT_LENGTH);
+			ms.Write(IV, 0, IV_LENGTH);
 			ms.Write(encrypted_bytes, 0, encrypted_bytes.Length);
 
 			return simple_flip(ms.ToArray());
@@ -297,15 +297,14 @@ namespace TalriVia.Security {
 
 					BinaryReader br = new BinaryReader(ms);
 
-					byte[] key_salt = br.ReadBytes(16);
+					byte[] key_salt = br.ReadBytes(SALT_LENGTH);
 
 					byte[] encryption_key = create_key(key_salt, password, iterations, hash_algorithm);
 
-					byte[] IV = br.ReadBytes(16);
+					byte[] IV = br.ReadBytes(IV_LENGTH);
 
-					// 14 + 16 + 1 + 2 adds up to 33, the format byte, salt and IV in front of the
-					// ciphertext.
-					byte[] wrapped_bytes = br.ReadBytes(bytes.Length - (14 + 16 + 1 + 2));
+					// The format byte, salt and IV come before the ciphertext.
+					byte[] wrapped_bytes = br.ReadBytes(bytes.Length - (1 + SALT_LENGTH + IV_LENGTH));
 
 					byte[] decrypted_bytes = decrypt(wrapped_bytes, IV, encryption_key);
 
@@ -382,7 +381,7 @@ namespace TalriVia.Security {
 
 			byte[] encrypted_key = X509_protect_key(encryption_key, cert);
 
-			byte[] IV = create_random_bytes(16);
+			byte[] IV = create_random_bytes(IV_LENGTH);
 
 			byte[] encrypted_bytes = encrypt(wrapped_bytes, IV, encryption_key);
 
@@ -422,7 +421,7 @@ namespace TalriVia.Security {
 
 						byte[] encryption_key = X509_unprotect_key(br.ReadBytes(encrypted_key_length), cert);
 
-						byte[] IV = br.ReadBytes(16);
+						byte[] IV = br.ReadBytes(IV_LENGTH);
 
 						byte[] wrapped_bytes = br.ReadBytes(bytes.Length - (X509_FIXED_LEN + encrypted_key_length));
 
@@ -549,7 +548,7 @@ namespace TalriVia.Security {
 
 				if (mode == CryptoStreamMode.Read) {
 
-					stream.Read(IV = new byte[16], 0, IV_LENGTH);
+					stream.Read(IV = new byte[IV_LENGTH], 0, IV_LENGTH);
 
 				}
 				else {

@@ -813,26 +813,26 @@ namespace TalriVia
 							/// If for a multiple instance of the same name, convert_obj will
 							/// create it own value_list/array. The next time we see it,
 							/// it will be added to the prior array instead of replacing it!
-							int start_this_loop = obj_list.Count - start_obj_list_count;
+							int entries_left = obj_list.Count - start_obj_list_count;
 							LinkedListNode<OBJ> node = obj_list.Last;
-							while( (--start_this_loop) >= 0 )
+							while( (--entries_left) >= 0 )
 							{
 								if( node.Value.name == nr.Name )
 								{
-									OBJ Oj = node.Value;
-									if( Oj.value_list == null )
+									OBJ prior_obj = node.Value;
+									if( prior_obj.value_list == null )
 									{
-										OBJ dup = Oj.duplicate();
-										Oj.value_list = new LinkedList<OBJ>();
-										Oj.value_list.AddLast(dup.node);
-										Oj.child_list = new LinkedList<OBJ>();
+										OBJ dup = prior_obj.duplicate();
+										prior_obj.value_list = new LinkedList<OBJ>();
+										prior_obj.value_list.AddLast(dup.node);
+										prior_obj.child_list = new LinkedList<OBJ>();
 									}
-									Oj.value_list.AddLast(convert_obj.node);
+									prior_obj.value_list.AddLast(convert_obj.node);
 									break;
 								}
 								node = node.Previous;
 							}
-							if( (start_this_loop < 0) )
+							if( (entries_left < 0) )
 							{
 								obj_list.AddLast(convert_obj.node);
 							}
@@ -1262,8 +1262,8 @@ namespace TalriVia
 
 			while( true )
 			{
-				int i = read_json_input_char();
-				if( i < 0 )
+				int c = read_json_input_char();
+				if( c < 0 )
 				{
 					set_last_error(null, sb, obj, obj_list);
 					return false;
@@ -1271,7 +1271,7 @@ namespace TalriVia
 
 				if( !in_quote )
 				{
-					switch( i )
+					switch( c )
 					{
 						// Whitespace outside quotes is dropped rather than ending a token, so bare
 						// text such as 1 2 is collected as "12".
@@ -1471,7 +1471,7 @@ namespace TalriVia
 
 								// A comma starts the next member or element. '}' and ']' both end
 								// this level without checking which bracket opened it.
-								if( i == ',' )
+								if( c == ',' )
 								{
 									sb.Length = 0;
 
@@ -1486,19 +1486,19 @@ namespace TalriVia
 						default:
 							break;
 					}
-					sb.Append((char)i);
+					sb.Append((char)c);
 					continue;
 				}
 	
 				/// in quote
-				switch( i )
+				switch( c )
 				{
 					case '"':
 						in_quote = false;
 						continue;
 					case '\\':
 						{
-							if( (i = read_json_input_char()) < 0 )
+							if( (c = read_json_input_char()) < 0 )
 							{
 								set_last_error(null, sb, obj, obj_list);
 								return false;
@@ -1506,29 +1506,29 @@ namespace TalriVia
 
 							// r, n, b, f, t and uXXXX are translated. Any other escaped character,
 							// such as a quote, backslash or slash, is kept as itself.
-							switch( i )
+							switch( c )
 							{
-								case 'r': i = (int) '\r'; break;
-								case 'n': i = (int) '\n'; break;
-								case 'b': i = (int) '\b'; break;
-								case 'f': i = (int) '\f'; break;
-								case 't': i = (int) '\t'; break;
+								case 'r': c = '\r'; break;
+								case 'n': c = '\n'; break;
+								case 'b': c = '\b'; break;
+								case 'f': c = '\f'; break;
+								case 't': c = '\t'; break;
 								case 'u':
 									{
 										/// save for conversion
 										char[] buf = new char[4];
 										for( int j = 0; j < 4; j++ )
 										{
-											if( (i = read_json_input_char()) < 0 )
+											if( (c = read_json_input_char()) < 0 )
 											{
 												set_last_error(null, sb, obj, obj_list);
 												return false;
 											}
-											buf[j] = (char) i;
+											buf[j] = (char) c;
 										}
 
 										/// convert to an actual escaped control character
-										i = (int) Convert.ToChar(
+										c = Convert.ToChar(
 											int.Parse(new string(buf), System.Globalization.NumberStyles.HexNumber,
 											System.Globalization.NumberFormatInfo.InvariantInfo));
 
@@ -1538,7 +1538,7 @@ namespace TalriVia
 							break;
 						}
 				}
-				sb.Append((char)i);
+				sb.Append((char)c);
 			}
 
 		}

@@ -61,7 +61,7 @@ namespace TalriVia
                             if(cur_array.Length <= array_index)
                             {
                                 Array new_array = Array.CreateInstance(cur_type.GetElementType(), array_index+1);
-                                Array.Copy(cur_array, new_array, ((Array)cur_obj).Length);
+                                Array.Copy(cur_array, new_array, cur_array.Length);
                                 cur_array = new_array;
                                 parent_array_fi.SetValue(parent_array, cur_array);
                             }
@@ -239,9 +239,9 @@ namespace TalriVia
                     if(fi.IsInitOnly || fi.IsLiteral)
                         continue;
 
-                    object f_o;
+                    object field_value;
 
-                    if((f_o = fi.GetValue(obj)) == null)
+                    if((field_value = fi.GetValue(obj)) == null)
                     {
                         FB_PROPERTIES_WRITER.write(tw, obj_name + "/" + fi.Name, null);
                         continue;
@@ -250,23 +250,23 @@ namespace TalriVia
                     {
                         // ToString uses the current culture, so a double may be written as "1,5"
                         // under some cultures.
-                        FB_PROPERTIES_WRITER.write(tw, obj_name + "/" + fi.Name, f_o.ToString());
+                        FB_PROPERTIES_WRITER.write(tw, obj_name + "/" + fi.Name, field_value.ToString());
                         continue;
                     }
                     if(t.IsArray && t.GetElementType() == typeof(byte))
                     {
-                        FB_PROPERTIES_WRITER.write(tw, obj_name + "/" + fi.Name, System.Convert.ToBase64String((byte [])f_o));
+                        FB_PROPERTIES_WRITER.write(tw, obj_name + "/" + fi.Name, System.Convert.ToBase64String((byte [])field_value));
                         continue;
                     }
                     if(t.IsEnum)
                     {
                         // Enums are written as their underlying number, such as "3", which the
                         // reader's converter accepts.
-                        FB_PROPERTIES_WRITER.write(tw, obj_name + "/" + fi.Name, System.Convert.ChangeType(f_o, System.Enum.GetUnderlyingType(t)).ToString());
+                        FB_PROPERTIES_WRITER.write(tw, obj_name + "/" + fi.Name, System.Convert.ChangeType(field_value, System.Enum.GetUnderlyingType(t)).ToString());
                         continue;
                     }
 
-                    serialize(tw, f_o, obj_name + "/" + fi.Name);
+                    serialize(tw, field_value, obj_name + "/" + fi.Name);
                     
                 } 
                 catch(Exception)

@@ -11,7 +11,7 @@ using System.Drawing;
 namespace TalriVia {
 public class FB_XML_DESERIALIZER {
 
-    public delegate bool DESERIALIZE_FROM_XML_CALLBACK_DELEGATE (object serialize_to_object, XmlReader input_xml, string object_path_name, object app_callback_data);
+    public delegate bool DESERIALIZE_FROM_XML_CALLBACK_DELEGATE (object deserialize_to_object, XmlReader input_xml, string object_path_name, object app_callback_data);
 
     private static void get_type_and_null_attributes (XmlReader input_xml, ref Type type_attr, out bool null_attr, out Hashtable attribute_table) {
 
@@ -64,8 +64,8 @@ public class FB_XML_DESERIALIZER {
 
                     MemberInfo[] member_info_array;
                     MemberInfo member_info;
-                    PropertyInfo property_info = (PropertyInfo) null;
-                    FieldInfo    field_info    = (FieldInfo) null;
+                    PropertyInfo property_info = null;
+                    FieldInfo    field_info    = null;
                     
                     member_info_array = deserialize_to_object.GetType().GetMember (input_xml.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.GetField);
                     if (member_info_array != null && member_info_array.Length > 0 && (member_info = member_info_array[0]) != null) {
@@ -302,7 +302,7 @@ public class FB_XML_DESERIALIZER {
                                     System.Reflection.MethodInfo genericAddMethodInfo = null;
                                     if (p_type.IsGenericType) {
                                         Type collType;
-                                        if ((collType = p_type.GetInterface("ICollection`1")) != (Type) null) {
+                                        if ((collType = p_type.GetInterface("ICollection`1")) != null) {
                                             genericAddMethodInfo = collType.GetMethod("Add");
                                         } // if
                                     } // if
@@ -325,9 +325,9 @@ public class FB_XML_DESERIALIZER {
                                                         typeOfList = typeof(object);
                                                     } // else
 													
-										            bool null_attr2;
-										            Hashtable attribute_table2;
-                                                    get_type_and_null_attributes(input_xml, ref typeOfList, out null_attr2, out attribute_table2);
+										            bool item_null_attr;
+										            Hashtable item_attribute_table;
+                                                    get_type_and_null_attributes(input_xml, ref typeOfList, out item_null_attr, out item_attribute_table);
                                                     object item_obj;
                                                     if (typeOfList == typeof(string) && !p_type.IsGenericType) {
                                                         if (listInterface != null)

@@ -577,11 +577,7 @@ namespace TalriVia
 		/// <returns>A String corresponding to the text associated with this message.</returns>
 		public static string get_brief_msg_string (uint msg_number)
 		{
-			FB_RESOURCE_MSG resource_msg;
-
-			resource_msg = get_msg (msg_number);
-
-			return resource_msg.brief_str;
+			return get_msg (msg_number).brief_str;
 		}
 
 

@@ -97,7 +97,7 @@ namespace TalriVia {
               // Index 0 is the plain driver log, index 1 the BlackIce group file; only the first
               // one found is used.
               var exts = new string[] { ".LOG", ".GRP" };
-              for (int i = 0; i < 2; i++) {
+              for (int i = 0; i < exts.Length; i++) {
                 var file_2_delete = Path.ChangeExtension(src_filename, exts[i]);
                 if (File.Exists(file_2_delete)) {
                   delete_file_at_quit.Add(log_filename = file_2_delete);
